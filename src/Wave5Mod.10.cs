@@ -760,4 +760,74 @@ namespace Wave5Mod
             }
         }
     }
+
+    /// <summary>
+    /// One map's boss placement, saved in Wave7Profiles as "anchor|dir|edge|scale|head|side|back|yaw":
+    /// anchor "x,y,z" (empty until measured), dir "x,z" (towards the back of the map), then plain numbers.
+    /// </summary>
+    internal sealed class BossProfile
+    {
+        public bool HasAnchor;
+        public Vector3 Anchor;
+        public Vector3 Dir = Vector3.forward;
+        public float Edge;
+        public float Scale = 5f;
+        public float Head = 4f;
+        public float Side;
+        public float Back = 6f;
+        public float Yaw;
+
+        // Null when the text has not eight fields or a number does not parse (invariant culture).
+        public static BossProfile Parse(string s)
+        {
+            string[] f = (s ?? "").Split('|');
+            if (f.Length != 8) return null;
+            var p = new BossProfile();
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            var num = System.Globalization.NumberStyles.Float;
+            string[] a = f[0].Split(',');
+            if (f[0].Trim().Length > 0)
+            {
+                if (a.Length != 3 || !float.TryParse(a[0], num, inv, out float ax) || !float.TryParse(a[1], num, inv, out float ay)
+                    || !float.TryParse(a[2], num, inv, out float az)) return null;
+                p.Anchor = new Vector3(ax, ay, az);
+                p.HasAnchor = true;
+            }
+            string[] d = f[1].Split(',');
+            if (d.Length != 2 || !float.TryParse(d[0], num, inv, out float dx) || !float.TryParse(d[1], num, inv, out float dz)) return null;
+            // A direction too short to normalise keeps the default.
+            Vector3 dir = new Vector3(dx, 0f, dz);
+            if (dir.magnitude > 0.01f) p.Dir = dir.normalized;
+            float[] v = new float[6];
+            for (int i = 0; i < 6; i++)
+                if (!float.TryParse(f[i + 2], num, inv, out v[i])) return null;
+            p.Edge = v[0]; p.Scale = v[1]; p.Head = v[2]; p.Side = v[3]; p.Back = v[4]; p.Yaw = v[5];
+            return p;
+        }
+
+        public string Serialize()
+        {
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            string F(float x) => x.ToString("0.###", inv);
+            string anchor = HasAnchor ? F(Anchor.x) + "," + F(Anchor.y) + "," + F(Anchor.z) : "";
+            return anchor + "|" + F(Dir.x) + "," + F(Dir.z) + "|" + F(Edge) + "|" + F(Scale) + "|" + F(Head) + "|"
+                + F(Side) + "|" + F(Back) + "|" + F(Yaw);
+        }
+    }
+
+    /// <summary>
+    /// A fireball in flight (or bursting), with what it was aimed at so a miss can teach the arc.
+    /// </summary>
+    internal sealed class Fireball
+    {
+        public GameObject Go;
+        public Light Glow;
+        public Vector3 Velocity;
+        public float Born;
+        public int TargetId;
+        public Vector3 TargetPos;
+        public Vector3 Mouth;
+        public bool Exploding;
+        public float ExplodeStart;
+    }
 }

@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Il2CppFemur;
-using Il2CppGB.AI;
-using Il2CppGB.AI.FSM.States;
-using Il2CppGB.Data.Players;
 using Il2CppGB.Game;
 using Il2CppGB.Gamemodes;
-using Il2CppGB.Networking.Components;
 using Il2CppGB.Networking.Components.Server;
 using Il2CppGB.Networking.Messages;
 using Il2CppGB.UI;
 using Il2Cpp;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppTMPro;
 using MelonLoader;
@@ -21,8 +16,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
-using UnityEngine.Scripting;
-using UnityEngine.TextCore.LowLevel;
 using UnityEngine.UI;
 using Collider = UnityEngine.Collider;
 using Color = UnityEngine.Color;
@@ -167,6 +160,144 @@ namespace Wave5Mod
         private readonly List<Vector3> _pinP = new List<Vector3>();
         private readonly List<Quaternion> _pinR = new List<Quaternion>();
         private readonly List<Rigidbody> _pinRb = new List<Rigidbody>();
+
+        internal static Wave5Mod Instance;
+        internal static MelonLogger.Instance Log;
+        /// <summary>
+        /// Set while the Wave 7 boss must not die; the TryKill gate reads it.
+        /// </summary>
+        internal static bool BossProtected;
+
+        // ---- room geometry (labyrinth-local metres) ----
+        // Half the room's width: the side walls stand at x -11 and 11, and Column_R reaches to it
+        // from 10.5.
+        private const float RoomHalfW = 11f;
+        // The back wall and the doors stand at z 12.
+        private const float RoomDepth = 12f;
+        // Top of the catwalk deck: the upper doors and the stair top sit at this height.
+        private const float CatwalkY = 4.2f;
+        // Top of the pit's bottom slab, below the pool at -1 and its glow layer at -1.35.
+        private const float PitBottomY = -1.5f;
+        // Height of a railing post centred at 0.57, which carries the top rail.
+        private const float FenceHeight = 1.14f;
+        // Enemies repainted per UpdateRecolours call on the fast path.
+        private const int FastColourBudget = 3;
+
+        // ---- settings: waves 5 and 6 ----
+        private MelonPreferences_Entry<int> _mutantSpawnIndex, _binSpawnIndex, _confettiSpawnIndex, _wavesModeBeastType,
+            _targetMutants, _confettiBursts, _maxConsecutiveFailures, _w6Target, _w6MediumIndex, _wavesMutantType, _wavesMediumType;
+        private MelonPreferences_Entry<float> _spawnInterval, _mutantChance, _confettiInterval, _fallbackSpawnHeight,
+            _messageOffsetX, _messageOffsetY, _w6MutantShare, _w6Delay, _w6GoldChance, _w6Metallic, _w6Smoothness, _w6Shine;
+        private MelonPreferences_Entry<bool> _allowOnlineHost, _spawnAtCursor, _verbose, _showMessages, _timerRealTime,
+            _w6Enabled, _wavesIntegration, _debugKillKey, _w6ColourNames;
+        private MelonPreferences_Entry<string> _startMessage, _completeMessage, _w6StartMessage, _w6CompleteMessage,
+            _w6RecolourTimes, _w6GoldLabel, _w6SilverLabel;
+
+        // ---- settings: Wave 7 ----
+        private MelonPreferences_Entry<bool> _w7Enabled, _w7ShowCountdown, _w7TuningKeys;
+        private MelonPreferences_Entry<int> _w7MaxBalls;
+        private MelonPreferences_Entry<float> _w7Duration, _w7Delay, _w7Scale, _w7BackDistance, _w7HeadAbove, _w7SideOffset,
+            _w7YawOffset, _w7HeadAngle, _w7HeadSweepSeconds, _w7FireMin, _w7FireMax, _w7Speed, _w7BallSize, _w7Knockback,
+            _w7BlastRadius, _w7Uplift, _w7RandomShotChance, _w7LaunchOut, _w7LaunchUp, _w7AimLead, _w7AnchorEdge, _w7Gravity;
+        private MelonPreferences_Entry<string> _w7SceneMatch, _w7StartMsg, _w7CompleteMsg, _w7FailMsg, _w7Preset, _w7BossName,
+            _w7HeadBone, _w7HeadAxis, _w7BossColor, _w7AnchorPos, _w7AnchorDir, _w7Profiles;
+
+        // ---- settings: scouting, stars, bonus maps ----
+        private MelonPreferences_Entry<bool> _scoutEnabled, _starsEnabled;
+        private MelonPreferences_Entry<float> _scoutScale, _scoutYaw, _scoutHeadAngle, _labBarrelMass, _labRailHitForce,
+            _labFog, _labPanelSize;
+        private MelonPreferences_Entry<int> _labRailHits;
+        private MelonPreferences_Entry<string> _scoutPreset, _scoutPosition, _scoutHeadBone, _scoutHeadAxis, _starsData,
+            _labOrigins, _labPanelOffset, _labStandIn;
+
+        // ---- wave state ----
+        private WaveState _state = WaveState.Armed;
+        private bool _authPatched, _wavesPatched, _inputSystemBroken, _legacyInputBroken, _tableLoggedForThisGm;
+        private bool _debugUsedThisWave, _wave6Started, _wave7Started;
+        private int _mutantsSpawned, _binsSpawned, _consecutiveFailures, _confettiFired, _fastColourCursor, _waveTarget;
+        private float _nextActionTime, _intermissionEnd, _timerStart, _timerElapsed, _nextScan;
+        private bool _labelLogged, _labelRefreshLogged;
+        private float _labelRefreshUntil, _nextLabelRefresh;
+        private bool _w5Begun, _w6Begun, _w7Begun, _w7Appended;
+        private string _w5Marker, _w6Marker, _w7Marker;
+
+        // ---- Wave 7 state ----
+        private Actor _boss;
+        private StatusHandeler _bossStatus;
+        private Il2CppCostumes.CostumeSaveEntry _bossDinoEntry;
+        private string _bossPreset;
+        private Transform _bossHead;
+        private Quaternion _bossHeadBase;
+        private bool _bossHeadBaseSet;
+        private float _bossSearchUntil, _bossSpawnTime;
+        private Vector3 _roofCentre, _pinRootScale;
+        private float _roofY, _backEdge;
+        private bool _w7InWavesMode, _w7PauseLogged, _guiFailed, _fireExtrasWarned, _trailUnavailable;
+        private float _w7StartTime, _w7EndTime, _w7Elapsed, _nextFireTime, _nextHumanCheck;
+        private int _shotsLogged;
+        private Material _fireMat;
+        private GUIStyle _countStyle;
+
+        // ---- scouting state ----
+        private Actor _testBoss;
+        private bool _testFrozen;
+        private Transform _testHead;
+        private Quaternion _testHeadBase;
+
+        // ---- lobby: stars, bonus maps, loading title ----
+        private BonusMap _bLab, _bStadium, _uiBonus;
+        private string _starGlyph;
+        private bool _overlayLogged, _loadTitlePaused;
+        private Il2CppGB.Core.Loading.LoadScreenDisplayHandler _loadScreen;
+        private MenuHandlerMaps _labHandler;
+        private TextMeshProUGUI _labLabel, _labPanelText;
+        private RectTransform _labPanel;
+        private Image _labLock;
+        private Sprite _lockSprite;
+        /// <summary>
+        /// The bonus match being played (set at its start) and the base map it was started on.
+        /// </summary>
+        private bool LabyrinthMatch { get; set; }
+        private bool StadiumMatch { get; set; }
+        private string LabyrinthStandInUsed { get; set; }
+        private string StadiumStandInUsed { get; set; }
+        private const string LabyrinthId = "Labyrinth";
+        private const string StadiumId = "Stadium";
+        private const string LabyrinthNorm = "labyrinth";
+
+        // ---- Labyrinth room state ----
+        private GameObject _labRoot;
+        private Transform _labT, _labWpBottom, _labWpTop;
+        /// <summary>
+        /// -1 until PickTemplateAndLayers has chosen a layer.
+        /// </summary>
+        private int _labStaticLayer = -1, _labDynLayer = -1;
+        private int _labBeastLayer, _labHumansPlaced, _labRailLogs, _labCamSamples;
+        private string _labLayersFor;
+        private Material _labTemplate, _labMistTemplate, _labPoolMat;
+        private Color _labPoolEmit;
+        private Light _labPitLight;
+        private TMP_FontAsset _labFont;
+        private float _labBuiltAt, _labNextTry, _labNextTick, _labNextCamFix;
+        private Vector3 _labCamSum;
+        private bool _labWarnedScene, _labYawConfirmed, _labEnvChanged, _fogApplied, _interactWarned;
+        private Color _envAmbient, _envFogColor, _envCamBg;
+        private UnityEngine.Rendering.AmbientMode _envAmbientMode;
+        private bool _envFog;
+        private float _envFogDensity;
+        private FogMode _envFogMode;
+        private int _envPixelLights;
+        private Material _envSkybox;
+        private Camera _envCam;
+        private CameraClearFlags _envCamFlags;
+
+        // ---- Stadium state ----
+        private GameObject _stRoot;
+        private Transform _stT;
+        private float _stHL, _stHW, _stNextTry;
+        private bool _stWarnedScene, _stWarnedGoals, _stEnvChanged;
+        private Color _stEnvAmbient;
+        private UnityEngine.Rendering.AmbientMode _stEnvAmbientMode;
 
         private sealed class Rail
         {

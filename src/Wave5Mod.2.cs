@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Il2CppFemur;
-using Il2CppGB;
 using Il2CppGB.Game;
 using Il2CppInterop.Runtime;
 using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -577,7 +574,7 @@ namespace Wave5Mod
             return mat;
         }
 
-        private GameObject Prim(PrimitiveType type, string name, Transform parent, Vector3 localPos, Vector3 scale, Material mat, bool collider, Quaternion? localRot = null)
+        private GameObject Prim(PrimitiveType type, string name, Transform parent, Vector3 localPos, Vector3 scale, Material mat = null, bool walk = false, Quaternion? rot = null)
         {
             GameObject go = GameObject.CreatePrimitive(type);
             go.name = name;
@@ -585,7 +582,7 @@ namespace Wave5Mod
             // parent.
             go.transform.SetParent(parent, false);
             go.transform.localPosition = localPos;
-            go.transform.localRotation = localRot ?? Quaternion.identity;
+            go.transform.localRotation = rot ?? Quaternion.identity;
             go.transform.localScale = scale;
             go.layer = _labStaticLayer;
 
@@ -598,7 +595,8 @@ namespace Wave5Mod
                 rend.shadowCastingMode = ShadowCastingMode.Off;
             }
 
-            if (!collider)
+            // Only a walk-flagged piece keeps its collider.
+            if (!walk)
             {
                 Collider col = go.GetComponent<Collider>();
                 // DestroyImmediate takes the collider out at once; plain Destroy would leave it in
@@ -609,12 +607,12 @@ namespace Wave5Mod
             return go;
         }
 
-        private GameObject Box(string name, Vector3 min, Vector3 max, Material mat, bool collider = true, Transform parent = null)
+        private GameObject Box(string name, Vector3 min, Vector3 max, Material mat, bool walk = false, Transform parent = null)
         {
             // The unit cube is centred on the midpoint and scaled by the extent. For example, min
             // (0,0,0) and max (4,3,0.2) give centre (2,1.5,0.1) and scale (4,3,0.2). Each axis of
             // max must be at least min, or the scale goes negative.
-            return Prim(PrimitiveType.Cube, name, parent ?? _labT, (min + max) * 0.5f, max - min, mat, collider);
+            return Prim(PrimitiveType.Cube, name, parent ?? _labT, (min + max) * 0.5f, max - min, mat, walk);
         }
 
         private GameObject Panel(string name, Vector3 centre, Vector2 size, Vector3 normal, Material mat, Transform parent = null)
@@ -638,13 +636,13 @@ namespace Wave5Mod
             AddComp<BoxCollider>(go).size = max - min;
         }
 
-        private GameObject Bar(string name, Vector3 a, Vector3 b, float thick, Material mat, bool collider, Transform parent = null)
+        private GameObject Bar(string name, Vector3 a, Vector3 b, float thick, Material mat, bool walk = false, Transform parent = null)
         {
             Transform owner = parent ?? _labT;
             Vector3 span = b - a;
             // The cube is stretched along its local Z from a to b with a square cross-section.
             // Equal a and b give a zero-length bar with no direction.
-            return Prim(PrimitiveType.Cube, name, owner, (a + b) * 0.5f, new Vector3(thick, thick, span.magnitude), mat, collider, Quaternion.LookRotation(span.normalized, Vector3.up));
+            return Prim(PrimitiveType.Cube, name, owner, (a + b) * 0.5f, new Vector3(thick, thick, span.magnitude), mat, walk, Quaternion.LookRotation(span.normalized, Vector3.up));
         }
 
         private GameObject Cyl(string name, Vector3 centre, float radius, float length, Vector3 axis, Material mat, bool collider = false)

@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 using Il2Cpp;
 using Il2CppFemur;
 using Il2CppGB.Game;
-using Il2CppGB.Game.Critters;
+using Il2CppGB.Gamemodes;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -411,8 +411,19 @@ namespace Wave5Mod
             Log.Msg("Labyrinth: default Wave 7 placement created (boss standing in the toxic pit). Re-place it with the tuning keys if you like.");
         }
 
+        // The Stadium's settings and bonus-map entry: a football-mode bonus map with no stars to
+        // earn first, built over a football map.
         void InitStadium(MelonPreferences_Category cat)
         {
+            _bStadium = new BonusMap
+            {
+                Id = StadiumId, Norm = "stadium", Upper = "STADIUM", Modes = new[] { GameModeEnum.Football },
+                Requirements = new (string, string)[0], StarCategories = new[] { "melee" }, HowTo = "",
+            };
+            _bStadium.Enabled = cat.CreateEntry("StadiumEnabled", true, "Stadium", "Show the Stadium bonus map in the football map list.");
+            _bStadium.Unlock = cat.CreateEntry("StadiumUnlock", "", "Stadium unlock", "Empty = by its star list (the Stadium has none). 'always' = unlocked.");
+            _bStadium.StandIn = cat.CreateEntry("StadiumStandIn", "", "Stadium base map",
+                "The football map the Stadium is built over. Empty = the first football map in the list.");
         }
 
         bool StadiumBuilt
@@ -677,7 +688,7 @@ namespace Wave5Mod
             // The small height steps (0.004, 0.01) keep the stacked flat layers from flickering
             // against each other; surround texture tiles every 3 m.
             Panel("Surround", new Vector3(0f, 0.004f, 0f), new Vector2(BoardX * 2f, BoardZ * 2f), Vector3.up,
-                LabMat("stsurround", new Color(0.55f, 0.75f, 0.45f), 0f, 0.25f, tex: StadiumTextures.Grass(), tile: new Vector2(BoardX / 3f, BoardZ / 3f)));
+                LabMat("stsurround", new Color(0.55f, 0.75f, 0.45f), 0f, 0.25f, tex: StadiumTextures.Grass(), tiling: new Vector2(BoardX / 3f, BoardZ / 3f)));
             Panel("Pitch", new Vector3(0f, 0.01f, 0f), new Vector2(_stHL * 2f, _stHW * 2f), Vector3.up,
                 LabMat($"stpitch{_stHL:0}x{_stHW:0}", Color.white, 0f, 0.25f, tex: StadiumTextures.Pitch(_stHL, _stHW)));
         }

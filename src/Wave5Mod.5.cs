@@ -483,6 +483,14 @@ public sealed partial class Wave5Mod : MelonMod
             return;
         }
 
+        // A wave cleared with the V debug key is a forced clear, not a survived wave, so it earns
+        // nothing.
+        if (_debugUsedThisWave)
+        {
+            Log.Msg($"Stars: no star for Wave {wave} (cleared with the debug key).");
+            return;
+        }
+
         string category = "melee";
         try
         {
@@ -817,5 +825,18 @@ public sealed partial class Wave5Mod : MelonMod
 
         Log.Msg($"Stars: using glyph '{_starGlyph}' for the lobby stars.");
         return _starGlyph;
+    }
+}
+
+internal static class StarsPatch
+{
+    // Postfix on MenuHandlerMaps.UpdateText: the game has just written the map title, so the
+    // bonus-map label and the stars are drawn over it.
+    public static void Postfix(MenuHandlerMaps __instance)
+    {
+        var mod = Wave5Mod.Instance;
+        if (mod == null) return;
+        mod.DecorateLabyrinthLabel(__instance);
+        mod.DecorateMapLabel(__instance);
     }
 }

@@ -14,6 +14,8 @@ using Il2CppGB.Networking.Components.Server; // GBServerItemSpawner
 using Il2CppGB.Networking.Messages;          // NetSpawnObjectMessage
 using Il2CppFemur;                           // Actor
 
+[assembly: MelonInfo(typeof(Wave5Mod.Wave5Mod), "Wave Expansion", "1.0.0", "Wave5Mod")]
+
 namespace Wave5Mod
 {
     public sealed partial class Wave5Mod : MelonMod
@@ -337,6 +339,41 @@ namespace Wave5Mod
             _mutants.Clear();
         }
 
+        // A new game manager (or none) means a new round: the spawn table may be logged again, and a
+        // chain that was stopped until the next round is armed again.
+        private void TrackRoundTransitions(Il2CppGB.Game.GameManagerNew gm)
+        {
+            IntPtr ptr = IntPtr.Zero;
+            try { if (gm != null) ptr = gm.Pointer; } catch { }
+            if (ptr == _lastSeenGmPointer)
+                return;
+            _lastSeenGmPointer = ptr;
+            _tableLoggedForThisGm = false;
+            if (_state == WaveState.Finished)
+            {
+                _state = WaveState.Armed;
+                _wave = 5;
+                if (ptr != IntPtr.Zero)
+                    Log.Msg("New round: re-armed. Press Space to start Wave 5.");
+            }
+        }
+
+        // A running Melee/Gang wave stays valid only under the game manager it began with, in an
+        // active round that this machine still hosts.
+        private bool IsWaveContextStillValid(Il2CppGB.Game.GameManagerNew gm, out string reason)
+        {
+            reason = null;
+            if (gm == null)
+                reason = "the match ended (no GameManagerNew)";
+            else if (gm.Pointer != _gmPointer)
+                reason = "a new round began";
+            else if (gm.CurrentState != Il2CppGB.Game.GameManagerNew.GameState.Active)
+                reason = $"game state is {gm.CurrentState}, need Active";
+            else if (!NetworkServerActive())
+                reason = "NetworkServer is no longer active on this machine";
+            return reason == null;
+        }
+
         private bool ValidateForActivation(Il2CppGB.Game.GameManagerNew gm, out string reason)
         {
             if (gm == null)
@@ -447,11 +484,11 @@ namespace Wave5Mod
         private bool UseDirectWavesPath(Il2CppGB.Game.GameMode mode, out Il2CppGB.Game.GameMode_Waves waves)
         {
             waves = null;
-            // The direct path is used only when WavesModeBeastType is 0 or more, the mode is Wave,
+            // The direct path is used only when WavesModeBeastType is 0 or more, the mode is Waves,
             // and the cast succeeds. TryCast gives null on a type mismatch.
             if (_wavesModeBeastType.Value < 0 || mode is null)
                 return false;
-            if (mode.ModeType != GameModeEnum.Wave)
+            if (mode.ModeType != GameModeEnum.Waves)
                 return false;
             waves = mode.TryCast<Il2CppGB.Game.GameMode_Waves>();
             return !(waves is null);
@@ -471,7 +508,7 @@ namespace Wave5Mod
                 }
             }
             Log.Msg("  WinItem (SpawnWinnerConfetti) = " + (list.WinItem != null ? list.WinItem.name : "<null>"));
-            if (!(mode is null) && mode.ModeType == GameModeEnum.Wave)
+            if (!(mode is null) && mode.ModeType == GameModeEnum.Waves)
             {
                 Il2CppGB.Game.GameMode_Waves waves = mode.TryCast<Il2CppGB.Game.GameMode_Waves>();
                 Il2CppSystem.Collections.Generic.List<GameObject> prefs = !(waves is null) && waves._waveInfomation != null ? waves._waveInfomation.beastTypePref : null;
@@ -580,5 +617,40 @@ namespace Wave5Mod
             }
             Log.Msg($"Wave {_wave}: {kind}{(recolour ? (gold ? " [gold]" : " [silver]") : "")} {_mutantsSpawned}/{CurrentTarget} spawned " + $"('{newActors[0].gameObject.name}'). Alive: {CountAlive()}.");
         }
+    }
+
+    /// <summary>
+    /// Where the wave chain stands. Armed waits for Space; Spawning, WaitingForDeaths, Celebrating and
+    /// Intermission run a Melee/Gang wave; Wave7Running is the boss wave; the Waves* states follow the
+    /// game's own Waves mode; Finished stops until the next round.
+    /// </summary>
+    internal enum WaveState
+    {
+        Armed,
+        Spawning,
+        WaitingForDeaths,
+        Celebrating,
+        Intermission,
+        Finished,
+        Wave7Running,
+        WavesArmed,
+        WavesTracking,
+        WavesBetween,
+    }
+
+    /// <summary>
+    /// One enemy the current wave waits for, with its gold/silver recolour progress.
+    /// </summary>
+    internal sealed class TrackedMutant
+    {
+        public Il2CppFemur.Actor Actor;
+        public int InstanceId;
+        public int Number;
+        public string Kind;
+        public bool Recolour;
+        public bool Gold;
+        public float SpawnTime;
+        public int RecolourStep;
+        public bool Dead;
     }
 }

@@ -418,6 +418,38 @@ namespace Wave5Mod
             Log.Msg($"Waves mode: the game began Wave {n} (target {_waveTarget}). Timer started.");
         }
 
+        // Runs in the three Waves states. The extended waves belong to the game manager they were
+        // armed under; while one of them is tracked, new enemies are picked up four times a second
+        // and the wave completes once its whole target has appeared and died.
+        private void UpdateWavesMode(GameManagerNew gm)
+        {
+            IntPtr ptr = IntPtr.Zero;
+            try { if (gm != null) ptr = gm.Pointer; } catch { }
+            if (ptr == IntPtr.Zero || ptr != _wavesGm)
+            {
+                ResetWavesState(ptr == IntPtr.Zero ? "the match ended" : "a new match began");
+                return;
+            }
+            GameMode_Waves waves = null;
+            try { waves = gm.ActiveGameMode != null ? gm.ActiveGameMode.TryCast<GameMode_Waves>() : null; } catch { }
+            int round = SafeRoundCounter(waves);
+            if (round != _lastRoundCounter)
+            {
+                if (_verbose.Value)
+                    Log.Msg($"Waves mode: round counter {_lastRoundCounter} -> {round} (wave state {_state}).");
+                _lastRoundCounter = round;
+            }
+            if (_state != WaveState.WavesTracking) return;
+            if (Time.time >= _nextScan)
+            {
+                _nextScan = Time.time + 0.25f;
+                ScanForWaveEnemies();
+            }
+            UpdateRecolours();
+            if (UpdateDeaths() == 0 && _mutantsSpawned >= _waveTarget)
+                CompleteWavesWave();
+        }
+
         // An AI actor that was not present at BeginWavesWave is a wave enemy.
         // Non-AI actors that appear meanwhile are left alone.
         private void ScanForWaveEnemies()
@@ -790,6 +822,37 @@ namespace Wave5Mod
                 if (costume != null) costume.UpdateCostumeTint(colour);
             }
             catch (Exception ex) { if (_verbose.Value) Log.Warning("UpdateCostumeTint: " + ex.Message); }
+        }
+    }
+
+    internal static class WavesPatches
+    {
+        // Postfix on GameMode_Waves.Init: the level's wave list is game data that outlives a
+        // match, so extended waves left from an earlier match are removed before it plays.
+        public static void InitPostfix(GameMode_Waves __instance)
+        {
+            Wave5Mod.StripOurWaves(__instance, "Init");
+        }
+
+        // Prefix on GameMode_Waves.SendMessage: a wave message that carries one of the mod's
+        // markers is one of its waves beginning.
+        public static void SendMessagePrefix(string message)
+        {
+            var mod = Wave5Mod.Instance;
+            if (mod != null && mod.OurWaveText(message) != null)
+                mod.OnGameWaveMessage(message);
+        }
+    }
+
+    internal static class ColourNamePatch
+    {
+        // Postfix on GBUtils.GetName: the name-bar text of a gold or silver enemy (or the boss) is
+        // relabelled.
+        public static void Postfix(NetBeast beast, ref string __result)
+        {
+            var mod = Wave5Mod.Instance;
+            if (mod != null)
+                mod.RenameBeastName(beast, ref __result);
         }
     }
 }

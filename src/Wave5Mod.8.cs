@@ -19,7 +19,6 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
@@ -278,7 +277,7 @@ namespace Wave5Mod
             }
             bool active = false;
             // If the state can't be read, the round counts as not active.
-            try { active = gm.CurrentState == GameManagerNew.GameState.GameStarted; }
+            try { active = gm.CurrentState == GameManagerNew.GameState.Active; }
             catch { }
             if (!active)
             {
@@ -388,6 +387,23 @@ namespace Wave5Mod
             {
                 Log.Error($"Failed to patch AuthenticateRequest: {e}");
             }
+        }
+    }
+
+    internal static class AuthBypassPatch
+    {
+        /// <summary>
+        /// Up only while the mod's own spawn request runs (InvokeWithAuthBypass).
+        /// </summary>
+        internal static bool Active;
+
+        // Prefix on GBServerItemSpawner.AuthenticateRequest: the mod's own requests pass; every
+        // other request still goes through the game's check.
+        public static bool Prefix(ref bool __result)
+        {
+            if (!Active) return true;
+            __result = true;
+            return false;
         }
     }
 

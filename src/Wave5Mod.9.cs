@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Il2Cpp;
-using Il2CppCoreNet.Spawnables;
 using Il2CppCostumes;
 using Il2CppTMPro;
 using MelonLoader;
@@ -181,6 +180,138 @@ namespace Wave5Mod
             // A failed wave never kills the boss, even in waves mode.
             CleanupWave7(_w7InWavesMode);
             _state = WaveState.Finished;
+        }
+
+        // One frame of Wave 7: the tuning keys, the Waves-mode boss search, the pause hold, the
+        // countdown and its milestones, the timed skin, colour and placement re-applies, the
+        // fireballs, and the end of the wave by survival or by every player dying.
+        private void UpdateWave7(Il2CppGB.Game.GameManagerNew gm)
+        {
+            IntPtr ptr = IntPtr.Zero;
+            try { if (gm != null) ptr = gm.Pointer; } catch { }
+            if (ptr == IntPtr.Zero || ptr != _gmPointer)
+            {
+                Abort(ptr == IntPtr.Zero ? "the match ended during Wave 7" : "a new round began during Wave 7");
+                return;
+            }
+            HandleBossTuningKeys();
+            if (_w7InWavesMode && _boss == null && _bossSearchUntil > 0f)
+            {
+                if (Time.time > _bossSearchUntil)
+                {
+                    _bossSearchUntil = -1f;
+                    Log.Warning("Wave 7: the game's Wave 7 beast did not appear; surviving the clock still counts.");
+                }
+                else
+                {
+                    foreach (Il2CppFemur.Actor a in UnityEngine.Object.FindObjectsOfType<Il2CppFemur.Actor>())
+                    {
+                        try
+                        {
+                            if (a == null || _w7KnownIds.Contains(a.GetInstanceID()) || !a.IsAI) continue;
+                            Log.Msg("Waves mode: the game's Wave 7 beast '" + a.gameObject.name + "' becomes the boss.");
+                            ConvertToBoss(a);
+                            break;
+                        }
+                        catch { }
+                    }
+                }
+            }
+            // While paused the clock's start and end move with the wall clock, so no wave time
+            // passes; nothing fires or moves either.
+            if (IsGamePaused())
+            {
+                float held = Now() - (_w7StartTime + _w7Elapsed);
+                _w7StartTime += held;
+                _w7EndTime += held;
+                if (!_w7PauseLogged)
+                {
+                    _w7PauseLogged = true;
+                    Log.Msg($"Wave 7: paused with {FormatTime(W7Remaining())} left; the countdown holds.");
+                }
+                return;
+            }
+            if (_w7PauseLogged)
+            {
+                _w7PauseLogged = false;
+                Log.Msg("Wave 7: resumed.");
+            }
+            _w7Elapsed = Now() - _w7StartTime;
+            float remaining = W7Remaining();
+            AnnounceMilestones(remaining);
+
+            // The game's async costume load can undo the boss's look, so the skin, colour and
+            // placement are checked again at set times after the conversion.
+            if (_boss != null)
+            {
+                float since = Time.time - _bossSpawnTime;
+                if (_bossSkinStep >= 0 && _bossSkinStep < BossSkinTimes.Length && since >= BossSkinTimes[_bossSkinStep])
+                {
+                    _bossSkinStep++;
+                    if (CurrentBossCostumeName() != _bossPreset)
+                    {
+                        ApplyBossSkin("re-check " + _bossSkinStep);
+                        _bossRecolourAt = Time.time + 0.5f;
+                    }
+                }
+                if (_bossColourStep >= 0 && _bossColourStep < BossColourTimes.Length && since >= BossColourTimes[_bossColourStep])
+                {
+                    _bossColourStep++;
+                    ApplyBossColour();
+                }
+                if (_bossRecolourAt > 0f && Time.time >= _bossRecolourAt)
+                {
+                    _bossRecolourAt = -1f;
+                    ApplyBossColour();
+                }
+                if (_bossRelayoutAt > 0f && Time.time >= _bossRelayoutAt)
+                {
+                    _bossRelayoutAt = -1f;
+                    PlaceBoss();
+                    RecordPins();
+                }
+                if (!BossAlive())
+                {
+                    Log.Msg("Wave 7: the boss is dead.");
+                    CompleteWave7();
+                    return;
+                }
+                if (Time.time >= _nextFireTime)
+                {
+                    float min = Mathf.Max(0.2f, _w7FireMin.Value);
+                    _nextFireTime = Time.time + UnityEngine.Random.Range(min, Mathf.Max(min, _w7FireMax.Value));
+                    if (_fireballs.Count < _w7MaxBalls.Value) FireFireball();
+                }
+            }
+            UpdateFireballs();
+            if (Time.time >= _nextHumanCheck)
+            {
+                _nextHumanCheck = Time.time + 0.5f;
+                if (CountLivingHumans() == 0)
+                {
+                    FailWave7();
+                    return;
+                }
+            }
+            if (remaining <= 0f)
+                CompleteWave7();
+        }
+
+        // Re-read the boss's name bar so the boss name shows at once.
+        private void RefreshBossNameBar()
+        {
+            try
+            {
+                foreach (Il2Cpp.NameBarHandler nbh in UnityEngine.Object.FindObjectsOfType<Il2Cpp.NameBarHandler>())
+                {
+                    if (nbh != null && nbh._CachedActorRef != null && nbh._CachedActorRef.Pointer == BossActorPtr)
+                        nbh.UpdateBeastInfo();
+                }
+            }
+            catch (Exception ex)
+            {
+                if (_verbose.Value) Log.Warning("Wave 7: boss name bar: " + ex.Message);
+            }
         }
 
         private void ConvertToBoss(Il2CppFemur.Actor a)
@@ -1025,6 +1156,46 @@ namespace Wave5Mod
             }
             // False only when no id matched and the active scene name was empty or unreadable.
             return found != null;
+        }
+    }
+
+    internal static class BossProtectionPatch
+    {
+        // Prefix on StatusHandeler.TryKill: refuses the kill for the protected boss only.
+        public static bool Prefix(Il2CppFemur.StatusHandeler __instance, ref bool __result)
+        {
+            if (!Wave5Mod.BossProtected || __instance == null || __instance.Pointer != Wave5Mod.BossStatusPtr)
+                return true;
+            __result = false;
+            return false;
+        }
+    }
+
+    internal static class BossLookPatches
+    {
+        // Prefix on ActorCostume.SetCostume: the boss is only ever dressed in its preset.
+        public static void SetCostumePrefix(Il2Cpp.ActorCostume __instance, ref Il2CppCostumes.CostumeSaveEntry entry)
+        {
+            if (Wave5Mod.Instance != null && IsBoss(__instance))
+                Wave5Mod.Instance.OverrideBossCostume(__instance, ref entry);
+        }
+
+        // Prefix on ActorCostume.SetCostumeTint: the boss keeps the boss colour.
+        public static void TintPrefix(Il2Cpp.ActorCostume __instance, ref Color tint)
+        {
+            if (IsBoss(__instance)) tint = Wave5Mod.BossTint;
+        }
+
+        // Prefix on the Actor.primaryColor setter: the boss keeps the boss colour.
+        public static void PrimaryColorPrefix(Il2CppFemur.Actor __instance, ref Color value)
+        {
+            if (__instance != null && Wave5Mod.BossActorPtr != IntPtr.Zero && __instance.Pointer == Wave5Mod.BossActorPtr)
+                value = Wave5Mod.BossTint;
+        }
+
+        private static bool IsBoss(Il2Cpp.ActorCostume costume)
+        {
+            return costume != null && Wave5Mod.BossCostumePtr != IntPtr.Zero && costume.Pointer == Wave5Mod.BossCostumePtr;
         }
     }
 }

@@ -4,13 +4,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Il2CppFemur;
-using Il2CppGB.Components;
 using Il2CppGB.Core.Loading;
 using Il2CppGB.Game;
+using Il2CppGB.Gamemodes;
 using Il2CppGB.UI;
 using Il2CppTMPro;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
@@ -148,6 +147,229 @@ namespace Wave5Mod
             // them.
             try { tex.hideFlags = HideFlags.DontUnloadUnusedAsset; _lockSprite.hideFlags = HideFlags.DontUnloadUnusedAsset; } catch { }
             return _lockSprite;
+        }
+
+        // ------------ bonus maps in the lobby ------------
+
+        // The Labyrinth's settings and bonus-map entry; the Stadium's come from InitStadium. Then the
+        // lobby's map list, selected levels and start are patched so both can be picked and started.
+        private void InitLabyrinth(MelonPreferences_Category cat)
+        {
+            _bLab = new BonusMap
+            {
+                Id = LabyrinthId, Norm = LabyrinthNorm, Upper = "LABYRINTH",
+                Modes = new[] { GameModeEnum.Melee, GameModeEnum.Gang, GameModeEnum.Waves },
+                Requirements = LabyrinthRequirements, StarCategories = new[] { "melee", "waves" },
+                HowTo = "Beat Wave 5 on each map below.",
+            };
+            _bLab.Enabled = cat.CreateEntry("LabyrinthEnabled", true, "Labyrinth", "Show the Labyrinth bonus map in the lobby's map list.");
+            _bLab.Unlock = cat.CreateEntry("LabyrinthUnlock", "", "Labyrinth unlock",
+                "Empty = unlocked by a bronze star on each listed map. 'always' = unlocked from the start.");
+            _bLab.StandIn = cat.CreateEntry("LabyrinthStandIn", "rooftop", "Labyrinth base map", "The map the Labyrinth room is built over.");
+            _labStandIn = _bLab.StandIn;
+            _labPanelOffset = cat.CreateEntry("LabyrinthPanelOffset", "0,-15", "Requirements panel offset",
+                "x,y offset of the requirements panel from the bottom of the map title.");
+            _labPanelSize = cat.CreateEntry("LabyrinthPanelSize", 0.5f, "Requirements panel size", "Panel text size as a share of the map title's (0.2-2).");
+            InitLabyrinthRoom(cat);
+            InitStadium(cat);
+            _bonusMaps = new[] { _bLab, _bStadium };
+            try
+            {
+                var update = HarmonyLib.AccessTools.Method(typeof(MenuHandlerMaps), "UpdateMapList");
+                var selected = HarmonyLib.AccessTools.Method(typeof(MenuHandlerMaps), "GetSelectedLevels");
+                var start = HarmonyLib.AccessTools.Method(typeof(MenuHandlerMaps), "StartGame");
+                if (update != null) HarmonyInstance.Patch(update, postfix: new HarmonyLib.HarmonyMethod(typeof(LabyrinthPatches), nameof(LabyrinthPatches.UpdateMapListPostfix)));
+                if (selected != null) HarmonyInstance.Patch(selected, postfix: new HarmonyLib.HarmonyMethod(typeof(LabyrinthPatches), nameof(LabyrinthPatches.SelectedLevelsPostfix)));
+                if (start != null) HarmonyInstance.Patch(start, prefix: new HarmonyLib.HarmonyMethod(typeof(LabyrinthPatches), nameof(LabyrinthPatches.BlockStartPrefix)));
+                Log.Msg($"Patched the lobby for the bonus maps (map list={update != null}, selected levels={selected != null}, start={start != null}).");
+            }
+            catch (Exception ex) { Log.Error("Bonus maps: lobby patch failed: " + ex); }
+        }
+
+        private static bool Alive(UnityEngine.Object o)
+        {
+            try { return o != null; } catch { return false; }
+        }
+
+        private bool IsBonusNorm(string norm)
+        {
+            foreach (var b in _bonusMaps) if (b.Norm == norm) return true;
+            return false;
+        }
+
+        // The enabled bonus map the menu has selected, or null.
+        private BonusMap SelectedBonus(MenuHandlerMaps h)
+        {
+            var list = h != null ? h.mapList : null;
+            int i = h != null ? h.currentMapIndex : -1;
+            if (list == null || i < 0 || i >= list.Count) return null;
+            string n = Norm(list[i]);
+            foreach (var b in _bonusMaps) if (b.Enabled.Value && b.Norm == n) return b;
+            return null;
+        }
+
+        private bool HasBronze(BonusMap map, string stage)
+        {
+            foreach (string cat in map.StarCategories)
+                if ((LookupStars(cat, stage) & 1) != 0) return true;
+            return false;
+        }
+
+        private bool Unlocked(BonusMap map)
+        {
+            if (string.Equals((map.Unlock.Value ?? "").Trim(), "always", StringComparison.OrdinalIgnoreCase)) return true;
+            foreach (var req in map.Requirements)
+                if (!HasBronze(map, req.Item2)) return false;
+            return true;
+        }
+
+        private static GameModeEnum LobbyMode()
+        {
+            try
+            {
+                var mg = UnityEngine.Object.FindObjectOfType<MenuHandlerGamemodes>();
+                if (mg != null) return mg.CurrentGamemode;
+            }
+            catch { }
+            return GameModeEnum.Melee;
+        }
+
+        // After the game fills the map list, each enabled bonus map whose modes allow the lobby's
+        // mode is added at its end.
+        internal void AddLabyrinthToList(MenuHandlerMaps h)
+        {
+            try
+            {
+                var list = h != null ? h.mapList : null;
+                if (list == null) return;
+                GameModeEnum mode = LobbyMode();
+                foreach (var b in _bonusMaps)
+                {
+                    if (!b.Enabled.Value || Array.IndexOf(b.Modes, mode) < 0) continue;
+                    bool listed = false;
+                    for (int i = 0; i < list.Count; i++) if (Norm(list[i]) == b.Norm) listed = true;
+                    if (listed) continue;
+                    list.Add(b.Id);
+                    if (_loggedLobbyIds.Add("bonus/" + b.Norm + "/" + mode)) Log.Msg($"{b.Id}: added to the {mode} map list.");
+                }
+            }
+            catch (Exception ex) { if (_verbose.Value) Log.Warning("Bonus maps: map list: " + ex.Message); }
+        }
+
+        // On a selected bonus map the title shows its name, with a lock and the requirements panel
+        // while it is locked; on any other map both are hidden.
+        internal void DecorateLabyrinthLabel(MenuHandlerMaps h)
+        {
+            try
+            {
+                BonusMap bonus = SelectedBonus(h);
+                TextMeshProUGUI label = h != null ? h.mapValueText : null;
+                if (bonus == null || label == null) { HideLabyrinthUi(); return; }
+                _labHandler = h; _labLabel = label; _uiBonus = bonus;
+                label.text = bonus.Upper;
+                bool unlocked = Unlocked(bonus);
+                int earned = 0;
+                foreach (var req in bonus.Requirements) if (HasBronze(bonus, req.Item2)) earned++;
+                MakeLabyrinthUi(label);
+                _labLock.gameObject.SetActive(!unlocked);
+                UpdateLabyrinthPanel(label, unlocked, earned);
+            }
+            catch (Exception ex) { if (_verbose.Value) Log.Warning("Bonus maps: label: " + ex.Message); }
+        }
+
+        // The lock left of the title and the (hidden) requirements panel, made once per label.
+        private void MakeLabyrinthUi(TextMeshProUGUI label)
+        {
+            Transform parent = label.transform.parent;
+            if (!Alive(_labLock))
+            {
+                var go = new GameObject("Wave5Mod_LabLock");
+                go.transform.SetParent(parent, false);
+                _labLock = AddComp<Image>(go);
+                _labLock.sprite = LockSprite();
+                _labLock.preserveAspect = true;
+                _labLock.raycastTarget = false;
+            }
+            var rect = label.rectTransform;
+            float size = label.fontSize;
+            // The lock stands one font size left of the title text, centred on it.
+            _labLock.transform.position = rect.TransformPoint(new Vector3(label.textBounds.min.x - size * 0.8f, label.textBounds.center.y, 0f));
+            _labLock.rectTransform.sizeDelta = new Vector2(size * 0.75f, size);
+            if (!Alive(_labPanel))
+            {
+                var panel = new GameObject("Wave5Mod_LabPanel");
+                panel.transform.SetParent(parent, false);
+                var bg = AddComp<Image>(panel);
+                bg.color = new Color(0f, 0f, 0f, 0.8f);
+                bg.raycastTarget = false;
+                _labPanel = bg.rectTransform;
+                var textGo = new GameObject("Wave5Mod_LabPanelText");
+                textGo.transform.SetParent(panel.transform, false);
+                _labPanelText = AddComp<TextMeshProUGUI>(textGo);
+                _labPanelText.font = label.font;
+                _labPanelText.richText = true;
+                _labPanelText.alignment = TextAlignmentOptions.Center;
+                _labPanelText.raycastTarget = false;
+                panel.SetActive(false);
+            }
+        }
+
+        private void HideLabyrinthUi()
+        {
+            if (Alive(_labLock)) _labLock.gameObject.SetActive(false);
+            if (Alive(_labPanel)) _labPanel.gameObject.SetActive(false);
+        }
+
+        // Prefix on the start: a locked bonus map is refused; otherwise the match is marked as the
+        // bonus map (or as none) before the levels are read.
+        internal bool AllowStart()
+        {
+            BonusMap bonus = null;
+            try
+            {
+                foreach (var h in UnityEngine.Object.FindObjectsOfType<MenuHandlerMaps>())
+                    if (h != null && (bonus = SelectedBonus(h)) != null) break;
+            }
+            catch { }
+            if (bonus != null && !Unlocked(bonus))
+            {
+                var missing = new List<string>();
+                foreach (var req in bonus.Requirements) if (!HasBronze(bonus, req.Item2)) missing.Add(req.Item1);
+                Log.Warning($"{bonus.Id} is locked: it needs a bronze star on {string.Join(", ", missing)}. Not starting.");
+                return false;
+            }
+            LabyrinthMatch = bonus != null && bonus == _bLab;
+            StadiumMatch = bonus != null && bonus == _bStadium;
+            LabyrinthStandInUsed = StadiumStandInUsed = null;
+            _labWarnedScene = _stWarnedScene = _stWarnedGoals = false;
+            return true;
+        }
+
+        // Postfix on the selected-levels call: a bonus map's id becomes its stand-in map, the map
+        // setting names (matched like scene names) or, when empty, the first map in the list.
+        internal void FixSelectedLevels(MenuHandlerMaps h, Il2CppSystem.Collections.Generic.List<string> levels)
+        {
+            if (levels == null) return;
+            for (int i = 0; i < levels.Count; i++)
+            {
+                string n = Norm(levels[i]);
+                BonusMap bonus = null;
+                foreach (var b in _bonusMaps) if (b.Norm == n) bonus = b;
+                if (bonus == null) continue;
+                string want = Norm(bonus.StandIn.Value);
+                string level = want.Length > 0 ? bonus.StandIn.Value : null;
+                var list = h != null ? h.mapList : null;
+                for (int k = 0; list != null && k < list.Count; k++)
+                {
+                    string id = Norm(list[k]);
+                    if (id.Length == 0 || IsBonusNorm(id)) continue;
+                    if (want.Length == 0 || id == want || id.Contains(want) || (want.Contains(id) && id.Length >= 4)) { level = list[k]; break; }
+                }
+                if (level == null) { Log.Warning($"{bonus.Id}: no base map to start on."); continue; }
+                levels[i] = level;
+                if (bonus == _bLab) LabyrinthStandInUsed = level; else StadiumStandInUsed = level;
+                Log.Msg($"{bonus.Id}: the match begins on its stand-in map '{level}'.");
+            }
         }
 
         // ------------ loading screen title ------------
