@@ -16,8 +16,8 @@ namespace Il2CppFemur
 {
     public class Actor : MonoBehaviour
     {
-        public enum ActorState { Alive, Unconscious, Dying, Dead }
-        public enum ControlledTypes { Human, AI, Remote }
+        public enum ActorState { Alive, Dying = 2, Dead }
+        public enum ControlledTypes { Human, AI }
 
         public ControlledTypes ControlledBy;
         public ActorState actorState;
@@ -71,11 +71,10 @@ namespace Il2CppFemur
     {
         public NavMeshAgent agent;
 
+        // The agent is put back on the body (no path or velocity is modelled).
         public void ResetAgent()
         {
-            if (agent == null) return;
-            agent.ResetPath();
-            agent.velocity = Vector3.zero;
+            if (agent != null) agent.Warp(transform.position);
         }
     }
 }

@@ -253,10 +253,9 @@ namespace GameStandIn
             var fog = new GameObject("FogSettings").AddComponent<OpaqueSurfaceFogSceneSettings>();
             fog.settings = new OpaqueSurfaceFogRendererFeature.OpaqueSurfaceFogSettings
             {
-                skyColor = new Color(0.55f, 0.7f, 0.9f), fogColor = new Color(0.6f, 0.7f, 0.8f), fogStart = 20f, fogDensity = 0.01f, fogLightScatterIntensity = 0.5f,
+                skyColor = new Color(0.55f, 0.7f, 0.9f), fogColor = new Color(0.6f, 0.7f, 0.8f), fogLightScatterIntensity = 0.5f,
             };
             fog.rendererFeature = _fog;
-            _fog.UpdateSettings(fog.settings);
 
             var cam = new GameObject("Main Camera") { tag = "MainCamera" };
             cam.AddComponent<Camera>();
@@ -279,7 +278,7 @@ namespace GameStandIn
         {
             var goal = new GameObject(side < 0 ? "Goal_West" : "Goal_East");
             goal.transform.position = line;
-            goal.AddComponent<FootballGoal>().team = side < 0 ? 0 : 1;
+            goal.AddComponent<FootballGoal>();
             var mouth = new GameObject("GoalTrigger") { layer = PropLayer };
             mouth.transform.SetParent(goal.transform, false);
             mouth.transform.localPosition = new Vector3(side * 0.75f, 1f, 0f);

@@ -19,8 +19,8 @@ namespace Il2CppGB.Game
 {
     public class GameManagerNew : MonoBehaviour
     {
-        public enum GameState { Loading, GameStarted, Active, RoundOver, GameOver }
-        public enum GameType { Local, LocalServer, PHosted, Matchmaker }
+        public enum GameState { Loading, GameStarted, Active, GameOver = 4 }
+        public enum GameType { Local, LocalServer }
 
         private static GameManagerNew _instance;
         public static GameManagerNew Instance => _instance == null ? null : _instance;
@@ -48,7 +48,7 @@ namespace Il2CppGB.Game
     // arrive a few a second, and when they are all dead the next one follows. After the last the match is over.
     public class GameMode_Waves : GameMode
     {
-        private enum Phase { Idle, Between, Spawning, Fighting, Done }
+        private enum Phase { Between = 1, Spawning, Fighting, Done }
 
         public WavesData _waveInfomation;
         public int _roundCounter;
@@ -123,7 +123,6 @@ namespace Il2CppGB.Game
 
     public class FootballGoal : MonoBehaviour
     {
-        public int team;
     }
 }
 
@@ -216,24 +215,20 @@ namespace Il2Cpp
 
     public class InteractableObject : MonoBehaviour
     {
-        public enum Priority { LOW, Prop, Trap, HIGH }
-        public enum Grab { NONE, LEFT, RIGHT, BOTH }
-        public enum Damage { NONE, WEAK, STRONG }
+        public enum Priority { LOW, Prop, Trap }
+        public enum Grab { BOTH = 3 }
+        public enum Damage { WEAK = 1, STRONG }
     }
 
     // What a beast can grab on an object, and how it behaves.
     public class InteractableObjectData : ScriptableObject
     {
-        public GameObject gameObject;
+        public GameObject target;
         public Collider mainCollider;
         public InteractableObject.Priority priority;
         public InteractableObject.Grab grab;
         public InteractableObject.Damage damage;
-        public bool isTwoHanded, canBeThrown, isClimbable, isWeapon, isBreakable, snapToHand, ignoreGrabRotation;
-        public Transform grabTransform, handPoint, leftHandPoint, rightHandPoint;
-        public Rigidbody rigidbody;
-        public Il2CppReferenceArray<Collider> colliders;
-        public GameObject onGrabEffect, onReleaseEffect;
+        public Rigidbody body;
 
         public static InteractableObjectData CreateInstance(GameObject gameObject, Collider mainCollider, InteractableObject.Priority priority,
             InteractableObject.Grab grab, InteractableObject.Damage damage, bool isTwoHanded, Transform grabTransform, Rigidbody rigidbody,
@@ -241,13 +236,10 @@ namespace Il2Cpp
             bool snapToHand, bool ignoreGrabRotation, Transform leftHandPoint, Transform rightHandPoint, GameObject onGrabEffect, GameObject onReleaseEffect)
         {
             if (gameObject == null) return null;
-            var d = CreateInstance<InteractableObjectData>();
-            d.gameObject = gameObject; d.mainCollider = mainCollider; d.priority = priority; d.grab = grab; d.damage = damage;
-            d.isTwoHanded = isTwoHanded; d.grabTransform = grabTransform; d.rigidbody = rigidbody; d.colliders = colliders;
-            d.canBeThrown = canBeThrown; d.isClimbable = isClimbable; d.isWeapon = isWeapon; d.isBreakable = isBreakable;
-            d.handPoint = handPoint; d.snapToHand = snapToHand; d.ignoreGrabRotation = ignoreGrabRotation;
-            d.leftHandPoint = leftHandPoint; d.rightHandPoint = rightHandPoint; d.onGrabEffect = onGrabEffect; d.onReleaseEffect = onReleaseEffect;
-            return d;
+            var data = CreateInstance<InteractableObjectData>();
+            data.target = gameObject; data.mainCollider = mainCollider; data.priority = priority;
+            data.grab = grab; data.damage = damage; data.body = rigidbody;
+            return data;
         }
     }
 
@@ -255,24 +247,22 @@ namespace Il2Cpp
     {
         private readonly List<InteractableObjectData> _data = new List<InteractableObjectData>();
 
-        public int Count => _data.Count;
         public void RegisterInteractableObjectData(InteractableObjectData data) { if (data != null && !_data.Contains(data)) _data.Add(data); }
         public void UnregisterInteractableData(InteractableObjectData data) => _data.Remove(data);
     }
 
-    // The distance-fog pass of the renderer; each scene hands it its settings.
+    // The distance-fog pass of the renderer: it keeps the settings it draws with.
     public class OpaqueSurfaceFogRendererFeature : ScriptableObject
     {
+        public OpaqueSurfaceFogSettings current;
+
         public struct OpaqueSurfaceFogSettings
         {
             public Color skyColor;
             public Color fogColor;
-            public float fogStart;
-            public float fogDensity;
             public float fogLightScatterIntensity;
         }
 
-        public OpaqueSurfaceFogSettings current;
         public void UpdateSettings(OpaqueSurfaceFogSettings settings) => current = settings;
     }
 
@@ -280,7 +270,5 @@ namespace Il2Cpp
     {
         public OpaqueSurfaceFogRendererFeature rendererFeature;
         public OpaqueSurfaceFogRendererFeature.OpaqueSurfaceFogSettings settings;
-
-        private void OnEnable() { if (rendererFeature != null) rendererFeature.UpdateSettings(settings); }
     }
 }

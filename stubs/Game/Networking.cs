@@ -11,9 +11,7 @@ namespace UnityEngine.Networking
 {
     public class NetworkConnection : Il2CppSystem.Object
     {
-        public int connectionId;
         public bool isReady = true;
-        public NetworkConnection(int id) { connectionId = id; }
     }
 
     // The hosting side: active while a local match is hosted, with the host's own local connection.
@@ -26,7 +24,7 @@ namespace UnityEngine.Networking
         {
             active = true;
             localConnections.Clear();
-            localConnections.Add(new NetworkConnection(0));
+            localConnections.Add(new NetworkConnection());
         }
 
         internal static void Shutdown() { active = false; localConnections.Clear(); }

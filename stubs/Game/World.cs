@@ -253,9 +253,6 @@ namespace GameStandIn
             return new Vector3(c.x + Mathf.Cos(angle) * r, GroundY, c.z + Mathf.Sin(angle) * r);
         }
 
-        internal static Actor NearestHuman(Vector3 from)
-            => Living(false).OrderBy(a => (a.transform.position - from).sqrMagnitude).FirstOrDefault();
-
         // ---------------------------------------------------------------- host commands
 
         public static int Kill(bool ai)

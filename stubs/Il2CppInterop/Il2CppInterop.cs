@@ -52,9 +52,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base((T[])items.Clone()) { }
-        public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
     }
 }
 

@@ -7,7 +7,6 @@ namespace Il2CppSystem
 {
     public class Object : Il2CppObjectBase
     {
-        public virtual string ToString(string format) => ToString();
     }
 
     // An Il2Cpp type handle; wraps the managed type it stands for.
@@ -27,9 +26,6 @@ namespace Il2CppSystem
             }
         }
 
-        public string Name => ManagedType.Name;
-        public string FullName => ManagedType.FullName;
-        public bool IsAssignableFrom(Type other) => other != null && ManagedType.IsAssignableFrom(other.ManagedType);
         public override string ToString() => ManagedType.FullName;
     }
 }
@@ -41,20 +37,12 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.List<T> _items;
 
         public List() { _items = new System.Collections.Generic.List<T>(); }
-        public List(int capacity) { _items = new System.Collections.Generic.List<T>(capacity); }
-        public List(IEnumerable<T> items) { _items = new System.Collections.Generic.List<T>(items); }
 
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
-        public void AddRange(IEnumerable<T> items) => _items.AddRange(items);
-        public void Insert(int index, T item) => _items.Insert(index, item);
-        public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
         public void Clear() => _items.Clear();
-        public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
-        public T[] ToArray() => _items.ToArray();
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }

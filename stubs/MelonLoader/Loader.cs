@@ -18,9 +18,9 @@ namespace MelonLoader
         public MelonInfoAttribute Info { get; private set; }
 
         // Opens <gameDir>/UserData/MelonPreferences.cfg afresh; output gets every printed line.
-        public MelonStandInLoader(string gameDir, Action<string> output = null)
+        public MelonStandInLoader(string gameDir, Action<string> output)
         {
-            _output = output ?? Console.WriteLine;
+            _output = output;
             GameDir = Path.GetFullPath(gameDir);
             PreferencesPath = Path.Combine(GameDir, "UserData", "MelonPreferences.cfg");
             MelonPreferences.Open(PreferencesPath);

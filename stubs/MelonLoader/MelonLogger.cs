@@ -10,10 +10,10 @@ namespace MelonLoader
             private readonly string _name;
             private readonly Action<string> _output;
 
-            public Instance(string name, Action<string> output = null)
+            public Instance(string name, Action<string> output)
             {
                 _name = name;
-                _output = output ?? Console.WriteLine;
+                _output = output;
             }
 
             public void Msg(string txt) => _output("[" + _name + "] " + txt);

@@ -18,7 +18,7 @@ namespace MelonLoader
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
         {
-            return GetCategory(identifier) ?? Add(new MelonPreferences_Category(identifier, display_name ?? identifier));
+            return GetCategory(identifier) ?? Add(new MelonPreferences_Category(identifier));
         }
 
         private static MelonPreferences_Category Add(MelonPreferences_Category cat) { _categories.Add(cat); return cat; }
@@ -100,13 +100,11 @@ namespace MelonLoader
     public class MelonPreferences_Category
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
         public List<MelonPreferences_Entry> Entries { get; } = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
         }
 
         // A value already in the file wins over the default; the same identifier twice gives the first entry.
@@ -114,7 +112,7 @@ namespace MelonLoader
         {
             var old = Entries.Find(e => e.Identifier == identifier);
             if (old != null) return (MelonPreferences_Entry<T>)old;
-            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value, display_name ?? identifier, description);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             string raw = MelonPreferences.GetRaw(Identifier, identifier);
             if (raw != null && Toml.TryParse(raw, out T saved)) entry.Value = saved;
             Entries.Add(entry);
@@ -124,22 +122,18 @@ namespace MelonLoader
 
     public abstract class MelonPreferences_Entry
     {
-        public MelonPreferences_Category Category { get; protected set; }
         public string Identifier { get; protected set; }
-        public string DisplayName { get; protected set; }
-        public string Description { get; protected set; }
         internal abstract string Serialize();
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        public T DefaultValue { get; }
         public T Value { get; set; }
 
-        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T value, string displayName, string description)
+        internal MelonPreferences_Entry(string identifier, T value)
         {
-            Category = category; Identifier = identifier; DisplayName = displayName; Description = description;
-            DefaultValue = value; Value = value;
+            Identifier = identifier;
+            Value = value;
         }
 
         internal override string Serialize() => Toml.Write(Value);
@@ -158,7 +152,6 @@ namespace MelonLoader
                 case string s: return Quote(s);
                 case bool b: return b ? "true" : "false";
                 case float f: return Float(f, f.ToString("R", Inv));
-                case double d: return Float(d, d.ToString("R", Inv));
                 case IFormattable n: return n.ToString(null, Inv);
                 default: return Quote(value.ToString());
             }
@@ -181,8 +174,7 @@ namespace MelonLoader
             if (t == typeof(string)) v = raw.Length >= 2 && (raw[0] == '"' || raw[0] == '\'') ? Unquote(raw) : null;
             else if (t == typeof(bool)) v = raw == "true" ? true : raw == "false" ? false : (object)null;
             else if (t == typeof(int)) v = int.TryParse(num, NumberStyles.Integer, Inv, out int i) ? i : null;
-            else if (t == typeof(long)) v = long.TryParse(num, NumberStyles.Integer, Inv, out long l) ? l : null;
-            else if (t == typeof(float) || t == typeof(double))
+            else if (t == typeof(float))
             {
                 double d = 0;
                 bool ok = true;
@@ -193,7 +185,7 @@ namespace MelonLoader
                     case "nan": case "-nan": d = double.NaN; break;
                     default: ok = double.TryParse(num, NumberStyles.Float, Inv, out d); break;
                 }
-                if (ok) v = t == typeof(float) ? (object)(float)d : d;
+                if (ok) v = (float)d;
             }
             if (v == null) return false;
             value = (T)v;

@@ -8,15 +8,13 @@ public enum NavMeshObstacleShape { Capsule, Box }
 public struct NavMeshHit
 {
     public Vector3 position { get; set; }
-    public Vector3 normal { get; set; }
-    public bool hit { get; set; }
 }
 
 public sealed class NavMeshData : Object
 {
     public NavMeshData() { }
     public Vector3 position { get; set; }
-    public Quaternion rotation { get; set; } = Quaternion.identity;
+    public Quaternion rotation { get; } = Quaternion.identity;
     public Bounds sourceBounds { get; set; }
 }
 
@@ -25,9 +23,6 @@ public static class NavMesh
     public const int AllAreas = -1;
     private static readonly Dictionary<int, (NavMeshData data, Vector3 position, Quaternion rotation)> _instances = new Dictionary<int, (NavMeshData, Vector3, Quaternion)>();
     private static int _nextHandle;
-
-    // Extra hook: how many nav-mesh data instances are added right now.
-    public static int AddedCount => _instances.Count;
 
     internal static void ResetNavMesh() { _instances.Clear(); _nextHandle = 0; }
 
@@ -43,27 +38,18 @@ public static class NavMesh
     // No walkable surface is modelled: the point itself counts as on the mesh.
     public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
     {
-        hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, hit = true };
+        hit = new NavMeshHit { position = sourcePosition };
         return true;
     }
 }
 
 public class NavMeshAgent : Behaviour
 {
-    public float speed { get; set; } = 3.5f;
-    public Vector3 destination { get; set; }
-    public Vector3 velocity { get; set; }
-    public Vector3 nextPosition { get; set; }
-    public bool hasPath { get; private set; }
-
     public bool Warp(Vector3 newPosition)
     {
         transform.position = newPosition;
-        nextPosition = newPosition;
         return true;
     }
-    public bool SetDestination(Vector3 target) { destination = target; hasPath = true; return true; }
-    public void ResetPath() => hasPath = false;
 }
 
 public class NavMeshObstacle : Behaviour
@@ -71,8 +57,6 @@ public class NavMeshObstacle : Behaviour
     public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Capsule;
     public Vector3 center { get; set; }
     public Vector3 size { get; set; } = Vector3.one;
-    public float radius { get; set; } = 0.5f;
-    public float height { get; set; } = 2f;
     public bool carving { get; set; }
     public bool carveOnlyStationary { get; set; } = true;
 }

@@ -29,7 +29,7 @@ public class MonoBehaviour : Behaviour
 {
     [NonSerialized] private bool _awoken, _started;
 
-    private static readonly string[] Messages = { "Awake", "OnEnable", "Start", "Update", "FixedUpdate", "LateUpdate", "OnDisable", "OnDestroy" };
+    private static readonly string[] Messages = { "Awake", "Start", "Update", "FixedUpdate", "LateUpdate", "OnDestroy" };
     private static readonly Dictionary<Type, MethodInfo[]> _messages = new Dictionary<Type, MethodInfo[]>();
 
     private MethodInfo Message(int index)
@@ -50,7 +50,7 @@ public class MonoBehaviour : Behaviour
     {
         MethodInfo m = Message(index);
         if (m == null) return;
-        try { if (m.Invoke(this, null) is IEnumerator e) StartCoroutine(e); }
+        try { m.Invoke(this, null); }
         catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
     }
 
@@ -59,13 +59,11 @@ public class MonoBehaviour : Behaviour
         if (_awoken || _destroyed) return;
         _awoken = true;
         Send(0);
-        if (isActiveAndEnabled && !_destroyed) Send(1);
     }
 
     internal void EnabledChanged(bool nowOn)
     {
-        if (!_awoken) { if (nowOn) Awaken(); return; }
-        Send(nowOn ? 1 : 6);
+        if (!_awoken && nowOn) Awaken();
     }
 
     internal static void ActivationChanged(IEnumerable<Behaviour> all, List<Behaviour> activeBefore)
@@ -76,14 +74,12 @@ public class MonoBehaviour : Behaviour
             bool was = activeBefore.Contains(b), now = b.gameObject.activeInHierarchy;
             if (was == now) continue;
             if (now && !mb._awoken) mb.Awaken();
-            else if (mb.enabled) mb.Send(now ? 1 : 6);
         }
     }
 
     internal override void OnDestroying()
     {
-        if (isActiveAndEnabled && _awoken) Send(6);
-        if (_awoken) Send(7);
+        if (_awoken) Send(5);
         StopAllCoroutines();
     }
 
@@ -94,8 +90,8 @@ public class MonoBehaviour : Behaviour
         {
             if (mb._destroyed || !mb.isActiveAndEnabled) continue;
             if (!mb._awoken) mb.Awaken();
-            if (!mb._started) { mb._started = true; mb.Send(2); }
-            if (!mb._destroyed && mb.isActiveAndEnabled) mb.Send(3 + phase);
+            if (!mb._started) { mb._started = true; mb.Send(1); }
+            if (!mb._destroyed && mb.isActiveAndEnabled) mb.Send(2 + phase);
         }
     }
 
@@ -108,86 +104,33 @@ public class MonoBehaviour : Behaviour
         c.Advance();
         return c;
     }
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-    public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in Coroutine.Running.Where(c => c.Owner == this && c.Root == routine).ToList()) c.Stop(); }
     public void StopAllCoroutines() { foreach (Coroutine c in Coroutine.Running.Where(c => c.Owner == this).ToList()) c.Stop(); }
 }
 
-public class YieldInstruction { }
-
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float _seconds;
-    public WaitForSeconds(float seconds) { _seconds = seconds; }
-}
-
-public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public virtual void Reset() { }
-}
-
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    private readonly Func<bool> _predicate;
-    public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-    public override bool keepWaiting => !_predicate();
-}
-
-// A running coroutine: a stack of enumerators and what the top one waits for.
-public sealed class Coroutine : YieldInstruction
+// A running coroutine: each yield waits one frame.
+public sealed class Coroutine
 {
     internal static readonly List<Coroutine> Running = new List<Coroutine>();
 
     internal readonly MonoBehaviour Owner;
-    internal readonly IEnumerator Root;
-    private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
-    private object _wait;
-    private float _resumeAt;
+    private readonly IEnumerator _routine;
     private int _yieldFrame;
     internal bool Done;
 
-    internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Root = routine; _stack.Push(routine); }
+    internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; _routine = routine; }
 
     internal void Stop() { Done = true; Running.Remove(this); }
 
-    private bool Ready()
-    {
-        if (Time.frameCount <= _yieldFrame) return false;
-        switch (_wait)
-        {
-            case WaitForSeconds _: return Time.time >= _resumeAt;
-            case Coroutine c: return c.Done;
-            case CustomYieldInstruction cy: return !cy.keepWaiting;
-            default: return true;
-        }
-    }
+    private bool Ready() => Time.frameCount > _yieldFrame;
 
     internal void Advance()
     {
-        while (!Done)
-        {
-            IEnumerator top = _stack.Peek();
-            bool more;
-            try { more = top.MoveNext(); }
-            catch (Exception ex) { Debug.LogException(ex); Stop(); return; }
-            if (!more)
-            {
-                _stack.Pop();
-                if (_stack.Count == 0) { Stop(); return; }
-                continue;
-            }
-            object cur = top.Current;
-            if (cur is IEnumerator nested && !(cur is CustomYieldInstruction)) { _stack.Push(nested); continue; }
-            _wait = cur;
-            _yieldFrame = Time.frameCount;
-            if (cur is WaitForSeconds ws) _resumeAt = Time.time + ws._seconds;
-            return;
-        }
+        if (Done) return;
+        bool more;
+        try { more = _routine.MoveNext(); }
+        catch (Exception ex) { Debug.LogException(ex); Stop(); return; }
+        if (!more) { Stop(); return; }
+        _yieldFrame = Time.frameCount;
     }
 
     internal static void StepAll()

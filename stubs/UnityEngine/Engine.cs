@@ -13,8 +13,6 @@ namespace UnityEngine
     {
         public static event Action<string> GuiLabel;
         public static event Action<Scene> SceneLoaded;
-        // Debug.Log* lines (also exceptions thrown by Update and coroutines); printed to stderr when nobody listens.
-        public static event Action<string> DebugLog;
 
         public static void Reset()
         {
@@ -51,17 +49,11 @@ namespace UnityEngine
 
         internal static void RaiseGuiLabel(string text) => GuiLabel?.Invoke(text);
         internal static void RaiseSceneLoaded(Scene s) => SceneLoaded?.Invoke(s);
-        internal static void Log(string line)
-        {
-            if (DebugLog != null) DebugLog(line);
-            else Console.Error.WriteLine(line);
-        }
     }
 
     public static class Time
     {
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
@@ -71,7 +63,6 @@ namespace UnityEngine
 
         internal static void Advance(float dt)
         {
-            unscaledDeltaTime = dt;
             deltaTime = dt * timeScale;
             time += deltaTime;
             unscaledTime += dt;
@@ -81,7 +72,7 @@ namespace UnityEngine
 
         internal static void ResetTime()
         {
-            deltaTime = unscaledDeltaTime = time = unscaledTime = realtimeSinceStartup = 0f;
+            deltaTime = time = unscaledTime = realtimeSinceStartup = 0f;
             frameCount = 0;
             timeScale = 1f;
             fixedDeltaTime = 0.02f;
@@ -96,10 +87,8 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => StandInEngine.Log(message?.ToString());
-        public static void LogWarning(object message) => StandInEngine.Log("[Warning] " + message);
-        public static void LogError(object message) => StandInEngine.Log("[Error] " + message);
-        public static void LogException(Exception ex) => StandInEngine.Log("[Exception] " + ex);
+        // Exceptions thrown by Update and coroutines, printed to stderr.
+        public static void LogException(Exception ex) => Console.Error.WriteLine("[Exception] " + ex);
     }
 
     public static class Resources
@@ -107,25 +96,17 @@ namespace UnityEngine
         // Every live object of the type: inactive ones and assets too.
         public static Il2CppArrayBase<T> FindObjectsOfTypeAll<T>() where T : Object
             => new Il2CppReferenceArray<T>(Object._all.OfType<T>().Where(o => !o._destroyed).ToArray());
-        public static Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Type type)
-            => new Il2CppReferenceArray<Object>(Object._all.Where(o => !o._destroyed && type.IsInstanceOfType(o)).ToArray());
     }
 
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
-
-    public class AsyncOperation : YieldInstruction
-    {
-    }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         private readonly int _handle;
         internal Scene(int handle) { _handle = handle; }
@@ -135,7 +116,6 @@ namespace UnityEngine.SceneManagement
         public string name => Data?.Name;
         public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data != null && Data.Loaded;
-        public bool IsValid() => Data != null;
 
         internal IEnumerable<GameObject> Roots()
         {
@@ -144,11 +124,6 @@ namespace UnityEngine.SceneManagement
         }
         public Il2CppReferenceArray<GameObject> GetRootGameObjects() => new Il2CppReferenceArray<GameObject>(Roots().ToArray());
 
-        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
-        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
-        public bool Equals(Scene o) => _handle == o._handle;
-        public override bool Equals(object o) => o is Scene s && Equals(s);
-        public override int GetHashCode() => _handle;
         public override string ToString() => name ?? "(invalid scene)";
     }
 
@@ -197,11 +172,9 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneAt(int index) => new Scene(_loaded[index].Handle);
         public static Scene GetActiveScene() => new Scene(_active?.Handle ?? 0);
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        public static void LoadScene(string sceneName)
         {
-            if (mode == LoadSceneMode.Single)
-                foreach (SceneData d in _loaded.ToList()) Unload(d);
+            foreach (SceneData d in _loaded.ToList()) Unload(d);
             SceneData s = NewScene(sceneName);
             SetActive(s);
             var scene = new Scene(s.Handle);
@@ -229,6 +202,6 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off, On }
+    public enum AmbientMode { Skybox = 0, Flat = 3 }
 }

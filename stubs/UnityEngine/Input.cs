@@ -8,8 +8,8 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32, A = 97, Z = 122,
-        Keypad0 = 256, Keypad9 = 265, UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown, F1 = 282, F12 = 293,
+        Space = 32, A = 97,
+        Keypad0 = 256, Home = 278, End, PageUp, PageDown, F1 = 282,
     }
 
     // Legacy input: answers from the same key state as Keyboard.current.
@@ -18,8 +18,8 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => Keyboard.current.ByCode(key)?.wasPressedThisFrame ?? false;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperCenter = 1 }
+    public enum FontStyle { Bold = 1 }
 
     public class GUIStyleState
     {
@@ -43,7 +43,7 @@ namespace UnityEngine
 
     public class GUISkin
     {
-        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) } };
+        public GUIStyle label { get; } = new GUIStyle { wordWrap = true, normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) } };
     }
 
     // Immediate-mode GUI: Label hands its text to the host.
@@ -51,7 +51,6 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
-        public static void Label(Rect position, string text) => StandInEngine.RaiseGuiLabel(text);
         public static void Label(Rect position, string text, GUIStyle style) => StandInEngine.RaiseGuiLabel(text);
         internal static void ResetGui() { skin = new GUISkin(); color = Color.white; }
     }
@@ -65,7 +64,6 @@ namespace UnityEngine.InputSystem.Controls
         internal KeyControl(KeyCode code) { keyCode = code; }
         internal KeyCode keyCode { get; }
         public bool wasPressedThisFrame => _pressed;
-        public bool isPressed => _pressed;
     }
 }
 
@@ -80,9 +78,8 @@ namespace UnityEngine.InputSystem
         private Keyboard()
         {
             void Add(string n, KeyCode c) => _keys[n] = new KeyControl(c);
-            Add("space", KeyCode.Space); Add("enter", KeyCode.Return); Add("escape", KeyCode.Escape); Add("tab", KeyCode.Tab);
+            Add("space", KeyCode.Space);
             Add("pageup", KeyCode.PageUp); Add("pagedown", KeyCode.PageDown); Add("home", KeyCode.Home); Add("end", KeyCode.End);
-            Add("up", KeyCode.UpArrow); Add("down", KeyCode.DownArrow); Add("left", KeyCode.LeftArrow); Add("right", KeyCode.RightArrow);
             for (int i = 0; i < 26; i++) Add(((char)('a' + i)).ToString(), KeyCode.A + i);
             for (int i = 0; i < 10; i++) Add("numpad" + i, KeyCode.Keypad0 + i);
             for (int i = 1; i <= 12; i++) Add("f" + i, KeyCode.F1 + i - 1);

@@ -12,20 +12,8 @@ public struct Vector2
     public static Vector2 one => new Vector2(1, 1);
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
-    public override bool Equals(object o) => o is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
-    public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
@@ -33,7 +21,6 @@ public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
     public static Vector3 zero => new Vector3(0, 0, 0);
     public static Vector3 one => new Vector3(1, 1, 1);
     public static Vector3 up => new Vector3(0, 1, 0);
@@ -46,7 +33,6 @@ public struct Vector3
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => (float)Math.Sqrt(sqrMagnitude);
     public Vector3 normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
     public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -73,12 +59,6 @@ public struct Vector3
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
-public struct Vector4
-{
-    public float x, y, z, w;
-    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-}
-
 public struct Quaternion
 {
     public float x, y, z, w;
@@ -96,10 +76,6 @@ public struct Quaternion
         Vector3 u = new Vector3(q.x, q.y, q.z), t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-    public override bool Equals(object o) => o is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
@@ -140,11 +116,9 @@ public struct Quaternion
             }
             return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
         }
-        set => this = Euler(value);
     }
     private static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; return a >= 359.9999f ? 0f : a; }
 
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
         Vector3 f = forward.normalized;
@@ -176,12 +150,6 @@ public struct Quaternion
         }
         return AngleAxis(Vector3.Angle(a, b), Vector3.Cross(a, b));
     }
-
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = Math.Min(Math.Abs(Dot(Normalize(a), Normalize(b))), 1f);
-        return d > 0.999999f ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
 }
 
 public struct Color
@@ -195,20 +163,11 @@ public struct Color
     public static Color green => new Color(0, 1, 0);
     public static Color blue => new Color(0, 0, 1);
     public static Color yellow => new Color(1, 0.921568632f, 0.0156862754f);
-    public static Color clear => new Color(0, 0, 0, 0);
     public float maxColorComponent => Math.Max(Math.Max(r, g), b);
     public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return x + (y - x) * t; }
     public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
-    public static Color operator *(float d, Color x) => x * d;
-    public static bool operator ==(Color x, Color y) { Color d = x - y; return d.r * d.r + d.g * d.g + d.b * d.b + d.a * d.a < 1e-10f; }
-    public static bool operator !=(Color x, Color y) => !(x == y);
-    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
-    public override bool Equals(object o) => o is Color c && r.Equals(c.r) && g.Equals(c.g) && b.Equals(c.b) && a.Equals(c.a);
-    public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
@@ -216,9 +175,9 @@ public struct Bounds
 {
     private Vector3 _center, _extents;
     public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
-    public Vector3 center { get => _center; set => _center = value; }
-    public Vector3 extents { get => _extents; set => _extents = value; }
-    public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
+    public Vector3 center { get => _center; }
+    public Vector3 extents { get => _extents; }
+    public Vector3 size { get => _extents * 2f; }
     public Vector3 min => _center - _extents;
     public Vector3 max => _center + _extents;
     public void SetMinMax(Vector3 mn, Vector3 mx) { _extents = (mx - mn) * 0.5f; _center = mn + _extents; }
@@ -230,7 +189,6 @@ public struct Bounds
         Vector3 a0 = min, a1 = max, b0 = b.min, b1 = b.max;
         return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
     }
-    public bool Contains(Vector3 p) => ClosestPoint(p) == p;
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
 
@@ -258,14 +216,10 @@ public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Vector2 position => new Vector2(x, y);
-    public Vector2 size => new Vector2(width, height);
     public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
     public float xMin => x;
     public float yMin => y;
-    public float xMax => x + width;
     public float yMax => y + height;
-    public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
 }
 
 public struct Ray
@@ -273,14 +227,14 @@ public struct Ray
     private Vector3 _direction;
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
     public Vector3 origin { get; set; }
-    public Vector3 direction { get => _direction; set => _direction = value.normalized; }
+    public Vector3 direction { get => _direction; }
     public Vector3 GetPoint(float distance) => origin + _direction * distance;
 }
 
 public static class Mathf
 {
-    public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
-    public const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon;
+    public const float PI = (float)Math.PI;
+    public const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
@@ -289,7 +243,6 @@ public static class Mathf
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0f; foreach (float f in v) m = Math.Max(m, f); return m; }
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-    public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
@@ -299,9 +252,7 @@ public static class Mathf
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
-    public static float Floor(float f) => (float)Math.Floor(f);
     public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 }
@@ -314,8 +265,4 @@ public static class Random
     public static float value => (float)_rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * (float)_rng.NextDouble();
     public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
-    public static Vector3 insideUnitSphere
-    {
-        get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; }
-    }
 }

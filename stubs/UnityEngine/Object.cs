@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-[Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+[Flags] public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
@@ -35,7 +35,6 @@ public class Object : Il2CppSystem.Object
     internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
     public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !IsNull(o);
     public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
     public override int GetHashCode() => _id;
     public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
@@ -71,7 +70,7 @@ public class Object : Il2CppSystem.Object
 
     public static void DontDestroyOnLoad(Object target)
     {
-        GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+        GameObject go = target as GameObject;
         if (IsNull(go)) return;
         go.transform.root.gameObject._sceneHandle = SceneManager.DontDestroyHandle;
     }
@@ -94,38 +93,16 @@ public class Object : Il2CppSystem.Object
     public static Il2CppArrayBase<T> FindObjectsOfType<T>(bool includeInactive = false) where T : Object => new Il2CppReferenceArray<T>(Live<T>(includeInactive).ToArray());
 
     // ---- instantiate ----
-    public static T Instantiate<T>(T original) where T : Object => (T)CloneOf(original, null, false, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         => (T)CloneOf(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         => (T)CloneOf(original, null, true, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        => (T)CloneOf(original, parent, true, (position, rotation));
-    public static Object Instantiate(Object original) => CloneOf(original, null, false, null);
 
     private static Object CloneOf(Object original, Transform parent, bool worldStays, (Vector3 p, Quaternion r)? pose)
     {
         if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-        GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
-        if (srcGo == null)
-        {
-            Object copy = original.CloneAsset();
-            copy.name = original.name + "(Clone)";
-            return copy;
-        }
-        GameObject clone = GameObject.CloneHierarchy(srcGo, parent, worldStays, pose);
-        if (original is GameObject) return clone;
-        int index = srcGo._components.IndexOf((Component)original);
-        return clone._components[index];
-    }
-
-    // A copy of a non-scene object (material, mesh, asset): fields copied, fresh identity.
-    internal virtual Object CloneAsset()
-    {
-        Object copy = (Object)Activator.CreateInstance(GetType(), true);
-        CopyFields(this, copy, typeof(Object), null);
-        return copy;
+        return GameObject.CloneHierarchy((GameObject)original, parent, worldStays, pose);
     }
 
     private static readonly Dictionary<(Type, Type), FieldInfo[]> _fieldCache = new Dictionary<(Type, Type), FieldInfo[]>();
@@ -149,8 +126,8 @@ public class Object : Il2CppSystem.Object
         }
     }
 
-    // Like Unity's serializer: values, strings, objects (remapped into the copy), arrays and lists are copied;
-    // other references (dictionaries, delegates, ...) keep what the copy's constructor gave it.
+    // Like Unity's serializer: values, strings, objects (remapped into the copy) and object arrays are copied;
+    // other references (lists, dictionaries, delegates, ...) keep what the copy's constructor gave it.
     private static readonly object Keep = new object();
     private static object Remap(object value, Dictionary<Object, Object> map)
     {
@@ -163,16 +140,6 @@ public class Object : Il2CppSystem.Object
                 Array na = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                 for (int i = 0; i < a.Length; i++) na.SetValue(Remap(a.GetValue(i), map), i);
                 return na;
-            case Array a: return a.Clone();
-            case IEnumerable e when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>):
-                object il = Activator.CreateInstance(value.GetType());
-                MethodInfo add = value.GetType().GetMethod("Add");
-                foreach (object item in e) add.Invoke(il, new[] { Remap(item, map) });
-                return il;
-            case IList l when value.GetType().IsGenericType && value.GetType().GetConstructor(Type.EmptyTypes) != null:
-                IList nl = (IList)Activator.CreateInstance(value.GetType());
-                foreach (object item in l) nl.Add(Remap(item, map));
-                return nl;
             default: return Keep;
         }
     }
@@ -186,7 +153,6 @@ public sealed class GameObject : Object
     [NonSerialized] internal int _sceneHandle;
     [NonSerialized] private bool _activeSelf = true;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, null) { }
     public GameObject(string name, params Type[] components)
     {
@@ -201,10 +167,8 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => _transform;
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public bool CompareTag(string t) => tag == t;
     public Scene scene => new Scene(IsNull(this) ? 0 : _transform.root.gameObject._sceneHandle);
     public bool activeSelf => _activeSelf;
     public bool activeInHierarchy
@@ -238,9 +202,6 @@ public sealed class GameObject : Object
             if (type == typeof(RectTransform) && !(_transform is RectTransform)) _transform.ReplaceWith(new RectTransform());
             return _transform;
         }
-        foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-            foreach (Type need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                if (need != null && GetComponent(need) == null) AddComponent(need);
         var c = (Component)Activator.CreateInstance(type, true);
         Attach(c);
         return c;
@@ -257,13 +218,10 @@ public sealed class GameObject : Object
     public T GetComponent<T>() { foreach (Component c in _components) if (c is T t) return t; return default; }
     public Component GetComponent(Type type) => _components.FirstOrDefault(type.IsInstanceOfType);
     public Component GetComponent(Il2CppSystem.Type type) => GetComponent(type.ManagedType);
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-    public Il2CppArrayBase<T> GetComponents<T>() => Il2CppArrayBase<T>.Wrap(_components.OfType<T>().ToArray());
 
     public T GetComponentInChildren<T>(bool includeInactive = false) => Of<T>(_transform.Subtree(), includeInactive).FirstOrDefault();
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => Il2CppArrayBase<T>.Wrap(Of<T>(_transform.Subtree(), includeInactive).ToArray());
     public T GetComponentInParent<T>(bool includeInactive = false) => Of<T>(Parents(), includeInactive).FirstOrDefault();
-    public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive = false) => Il2CppArrayBase<T>.Wrap(Of<T>(Parents(), includeInactive).ToArray());
 
     private IEnumerable<Transform> Parents() { for (Transform t = _transform; t != null; t = t._parent) yield return t; }
     private static IEnumerable<T> Of<T>(IEnumerable<Transform> ts, bool includeInactive)
@@ -273,15 +231,8 @@ public sealed class GameObject : Object
     public static GameObject Find(string name)
     {
         if (string.IsNullOrEmpty(name)) return null;
-        string[] path = name.Trim('/').Split('/');
         foreach (GameObject go in Live<GameObject>(false))
-        {
-            if (go.name != path[path.Length - 1]) continue;
-            Transform t = go._transform;
-            bool ok = true;
-            for (int i = path.Length - 2; i >= 0 && ok; i--) { t = t._parent; ok = t != null && t.name == path[i]; }
-            if (ok && (!name.StartsWith("/") || t._parent == null)) return go;
-        }
+            if (go.name == name) return go;
         return null;
     }
 
@@ -355,12 +306,9 @@ public class Component : Object
     internal virtual void OnAttached() { }
 
     public T GetComponent<T>() => _gameObject.GetComponent<T>();
-    public Component GetComponent(Il2CppSystem.Type type) => _gameObject.GetComponent(type);
-    public Il2CppArrayBase<T> GetComponents<T>() => _gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
-    public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
 
     internal override void DestroyNow()
     {
@@ -373,15 +321,3 @@ public class Component : Object
 
     internal virtual void OnDestroying() { }
 }
-
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent : Attribute
-{
-    public Type m_Type0, m_Type1, m_Type2;
-    public RequireComponent(Type t) { m_Type0 = t; }
-    public RequireComponent(Type t, Type t2) { m_Type0 = t; m_Type1 = t2; }
-    public RequireComponent(Type t, Type t2, Type t3) { m_Type0 = t; m_Type1 = t2; m_Type2 = t3; }
-}
-
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class SerializeField : Attribute { }

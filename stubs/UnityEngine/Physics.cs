@@ -8,16 +8,13 @@ namespace UnityEngine;
 
 public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+public enum RigidbodyInterpolation { Interpolate = 1 }
 
 public struct RaycastHit
 {
     public Vector3 point { get; set; }
-    public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider { get; set; }
-    public Rigidbody rigidbody => collider?.attachedRigidbody;
-    public Transform transform => collider?.transform;
 }
 
 public abstract class Collider : Component
@@ -27,20 +24,19 @@ public abstract class Collider : Component
     public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
     internal abstract Bounds LocalBox();
     public virtual Bounds bounds => Physics.WorldBox(transform, LocalBox());
-    public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
 }
 
 public class BoxCollider : Collider
 {
-    public Vector3 center { get; set; }
+    public Vector3 center { get; }
     public Vector3 size { get; set; } = Vector3.one;
     internal override Bounds LocalBox() => new Bounds(center, size);
 }
 
 public class SphereCollider : Collider
 {
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
+    public Vector3 center { get; }
+    public float radius { get; } = 0.5f;
     internal override Bounds LocalBox() => new Bounds(center, Vector3.one * radius * 2f);
     public override Bounds bounds
     {
@@ -50,10 +46,10 @@ public class SphereCollider : Collider
 
 public class CapsuleCollider : Collider
 {
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-    public float height { get; set; } = 2f;
-    public int direction { get; set; } = 1; // 0 x, 1 y, 2 z
+    public Vector3 center { get; }
+    public float radius { get; } = 0.5f;
+    public float height { get; } = 2f;
+    public int direction { get; } = 1; // 0 x, 1 y, 2 z
     internal override Bounds LocalBox() { Vector3 s = Vector3.one * radius * 2f; s[direction] = Math.Max(height, radius * 2f); return new Bounds(center, s); }
 }
 
@@ -72,19 +68,13 @@ public class Rigidbody : Component
     public float mass { get; set; } = 1f;
     public float drag { get; set; }
     public float angularDrag { get; set; } = 0.05f;
-    public bool useGravity { get; set; } = true;
     public bool isKinematic { get; set; }
-    public bool freezeRotation { get; set; }
     public RigidbodyInterpolation interpolation { get; set; }
-    public Vector3 centerOfMass { get; set; }
+    public Vector3 centerOfMass { get; }
     public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    public void MovePosition(Vector3 p) => position = p;
-    public void MoveRotation(Quaternion r) => rotation = r;
 
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) velocity += Delta(force, mode); }
-    public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Delta(torque, mode); }
     private Vector3 Delta(Vector3 f, ForceMode mode)
     {
         float m = mass > 0f ? mass : 1f;
@@ -105,30 +95,23 @@ public class Rigidbody : Component
 
 public class Joint : Component
 {
-    public Rigidbody connectedBody { get; set; }
     public float breakForce { get; set; } = float.PositiveInfinity;
     public float breakTorque { get; set; } = float.PositiveInfinity;
-    public bool enableCollision { get; set; }
-    public Vector3 anchor { get; set; }
-    public Vector3 connectedAnchor { get; set; }
     // What the host (the game stand-in) puts on the joint; nothing computes it.
     public Vector3 currentForce { get; set; }
-    public Vector3 currentTorque { get; set; }
 }
 
 public class FixedJoint : Joint { }
-public class ConfigurableJoint : Joint { }
 
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
-    public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-    public static bool queriesHitTriggers { get; set; } = true;
+    public const int DefaultRaycastLayers = -5, AllLayers = -1;
+    public static bool queriesHitTriggers { get; } = true;
 
     private static readonly bool[,] _ignoreLayers = new bool[32, 32];
     private static readonly HashSet<(int, int)> _ignorePairs = new HashSet<(int, int)>();
 
-    internal static void ResetPhysics() { Array.Clear(_ignoreLayers, 0, _ignoreLayers.Length); _ignorePairs.Clear(); queriesHitTriggers = true; }
+    internal static void ResetPhysics() { Array.Clear(_ignoreLayers, 0, _ignoreLayers.Length); _ignorePairs.Clear(); }
 
     public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) => _ignoreLayers[layer1, layer2] = _ignoreLayers[layer2, layer1] = ignore;
     public static bool GetIgnoreLayerCollision(int layer1, int layer2) => _ignoreLayers[layer1, layer2];
@@ -139,7 +122,6 @@ public static class Physics
         if (a == null || b == null) return;
         if (ignore) _ignorePairs.Add(Pair(a, b)); else _ignorePairs.Remove(Pair(a, b));
     }
-    public static bool GetIgnoreCollision(Collider a, Collider b) => a != null && b != null && _ignorePairs.Contains(Pair(a, b));
 
     // World AABB of a local box under a transform.
     internal static Bounds WorldBox(Transform t, Bounds local)
@@ -166,15 +148,8 @@ public static class Physics
         {
             Bounds b = c.bounds;
             if (!b.IntersectRay(ray, out float d) || d > maxDistance) continue;
-            Vector3 p = ray.GetPoint(d), rel = p - b.center, n = -ray.direction;
-            if (d > 0f)
-            {
-                // the face the point lies on
-                int axis = 0; float best = -1f;
-                for (int i = 0; i < 3; i++) { float f = b.extents[i] > 1e-6f ? Math.Abs(rel[i]) / b.extents[i] : 1f; if (f > best) { best = f; axis = i; } }
-                n = Vector3.zero; n[axis] = rel[axis] != 0f ? Math.Sign(rel[axis]) : -Math.Sign(ray.direction[axis]);
-            }
-            hits.Add(new RaycastHit { point = p, normal = n, distance = d, collider = c });
+            Vector3 p = ray.GetPoint(d);
+            hits.Add(new RaycastHit { point = p, distance = d, collider = c });
         }
         hits.Sort((a, b) => a.distance.CompareTo(b.distance));
         return hits;
@@ -182,13 +157,6 @@ public static class Physics
 
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Cast(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction).Count > 0;
-    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        hitInfo = Cast(ray, maxDistance, layerMask, queryTriggerInteraction).FirstOrDefault();
-        return hitInfo.collider != null;
-    }
     public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => new Il2CppStructArray<RaycastHit>(Cast(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction).ToArray());
     public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -7,15 +7,15 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-public enum LightType { Spot, Directional, Point, Area }
-public enum LightShadows { None, Hard, Soft }
-public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-[Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+public enum FogMode { Exponential = 2, ExponentialSquared = 3 }
+public enum LightType { Directional = 1, Point = 2 }
+public enum LightShadows { None, Soft = 2 }
+public enum LightRenderMode { ForcePixel = 1 }
+[Flags] public enum MaterialGlobalIlluminationFlags { RealtimeEmissive = 1, EmissiveIsBlack = 4 }
+public enum FilterMode { Bilinear = 1 }
+public enum TextureWrapMode { Repeat, Clamp }
+public enum TextureFormat { RGBA32 = 4 }
 
 // A shader is a name and the property names it declares.
 public class Shader : Object
@@ -26,8 +26,6 @@ public class Shader : Object
         ["Standard"] = new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_Metallic", "_MetallicGlossMap", "_BumpScale", "_BumpMap",
             "_Parallax", "_ParallaxMap", "_OcclusionStrength", "_OcclusionMap", "_EmissionColor", "_EmissionMap", "_DetailMask", "_DetailAlbedoMap",
             "_DetailNormalMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" },
-        ["Unlit/Color"] = new[] { "_Color" },
-        ["Sprites/Default"] = new[] { "_MainTex", "_Color" },
     };
 
     private readonly List<string> _properties;
@@ -59,34 +57,23 @@ public class Material : Object
 
     public Material(Shader shader) { _shader = shader; }
     public Material(Material source) { name = source.name; CopyPropertiesFromMaterial(source); }
-    internal override Object CloneAsset() => new Material(this);
 
-    public Shader shader { get => _shader; set => _shader = value; }
+    public Shader shader { get => _shader; }
     public int renderQueue { get; set; } = 2000;
     public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
     public bool enableInstancing { get; set; }
 
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-    public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-    public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+    public Vector2 mainTextureOffset { set => SetTextureOffset("_MainTex", value); }
 
     public bool HasProperty(string name) => _shader != null && _shader.Properties.Contains(name);
     public void SetFloat(string name, float value) => _floats[name] = value;
-    public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : name == "_Glossiness" ? 0.5f : 0f;
     public void SetColor(string name, Color value) => _colors[name] = value;
-    public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : name == "_Color" ? Color.white : Color.black;
     public void SetTexture(string name, Texture value) => _textures[name] = value;
-    public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) ? t : null;
     public void SetTextureScale(string name, Vector2 value) => _scales[name] = value;
-    public Vector2 GetTextureScale(string name) => _scales.TryGetValue(name, out Vector2 v) ? v : Vector2.one;
     public void SetTextureOffset(string name, Vector2 value) => _offsets[name] = value;
-    public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
 
     public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
     public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-    public string[] shaderKeywords { get => _keywords.ToArray(); set => _keywords = value?.Distinct().ToList() ?? new List<string>(); }
 
     public void CopyPropertiesFromMaterial(Material m)
     {
@@ -99,8 +86,6 @@ public class Material : Object
 
 public class Texture : Object
 {
-    public virtual int width => 0;
-    public virtual int height => 0;
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 }
@@ -116,14 +101,9 @@ public class Texture2D : Texture
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
         _w = Math.Max(1, width); _h = Math.Max(1, height);
-        format = textureFormat;
         _pixels = Enumerable.Repeat(new Color(0.804f, 0.804f, 0.804f, 1f), _w * _h).ToArray();
     }
-    internal override Object CloneAsset() => new Texture2D(_w, _h, format, false) { filterMode = filterMode, wrapMode = wrapMode, _pixels = (Color[])_pixels.Clone() };
 
-    public override int width => _w;
-    public override int height => _h;
-    public TextureFormat format { get; }
     public int applyCount { get; private set; }
 
     public static Texture2D whiteTexture
@@ -139,44 +119,27 @@ public class Texture2D : Texture
         ? Math.Clamp(y, 0, _h - 1) * _w + Math.Clamp(x, 0, _w - 1)
         : ((y % _h) + _h) % _h * _w + ((x % _w) + _w) % _w;
     public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
-    public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
-    public void SetPixels(Il2CppStructArray<Color> colors) { for (int i = 0; i < Math.Min(colors.Length, _pixels.Length); i++) _pixels[i] = colors[i]; }
-    public Il2CppStructArray<Color> GetPixels() => new Il2CppStructArray<Color>(_pixels);
     public void Apply() => applyCount++;
-    public void Apply(bool updateMipmaps) => applyCount++;
 }
 
 public class Sprite : Object
 {
-    public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }
-    public float pixelsPerUnit { get; private set; }
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-        => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+    public Texture2D texture;
+    public Rect rect;
+
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture, rect = rect };
 }
 
 public class Mesh : Object
 {
     public Mesh() { }
     internal Mesh(string n, Bounds b) { name = n; bounds = b; }
-    internal override Object CloneAsset() => new Mesh { bounds = bounds, vertices = vertices, triangles = triangles };
     public Bounds bounds { get; set; }
-    public Il2CppStructArray<Vector3> vertices { get; set; } = new Il2CppStructArray<Vector3>(0);
-    public Il2CppStructArray<int> triangles { get; set; } = new Il2CppStructArray<int>(0);
-    public void RecalculateBounds()
-    {
-        if (vertices.Length == 0) { bounds = default; return; }
-        var b = new Bounds(vertices[0], Vector3.zero);
-        foreach (Vector3 v in vertices) b.Encapsulate(v);
-        bounds = b;
-    }
 }
 
 public class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-    public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 // Renderer: shared materials, per-renderer copies made on first read, world bounds from its mesh.
@@ -187,7 +150,6 @@ public class Renderer : Component
     private Bounds? _localBounds;
 
     public bool enabled { get; set; } = true;
-    public bool isVisible => enabled && gameObject.activeInHierarchy;
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 
     private bool[] Own() { if (_own == null || _own.Length != _materials.Length) Array.Resize(ref _own, _materials.Length); return _own; }
@@ -195,11 +157,6 @@ public class Renderer : Component
     {
         get => _materials.Length > 0 ? _materials[0] : null;
         set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; Own()[0] = false; }
-    }
-    public Il2CppReferenceArray<Material> sharedMaterials
-    {
-        get => new Il2CppReferenceArray<Material>(_materials);
-        set { _materials = value == null ? new Material[0] : (Material[])value; _own = null; }
     }
     public Material material
     {
@@ -209,7 +166,6 @@ public class Renderer : Component
     public Il2CppReferenceArray<Material> materials
     {
         get { for (int i = 0; i < _materials.Length; i++) InstanceAt(i); return new Il2CppReferenceArray<Material>(_materials); }
-        set { sharedMaterials = value; Array.Fill(Own(), true); }
     }
     private void InstanceAt(int i)
     {
@@ -219,19 +175,12 @@ public class Renderer : Component
     }
 
     internal virtual Bounds? MeshBounds() => GetComponent<MeshFilter>()?.sharedMesh?.bounds;
-    public Bounds localBounds { get => _localBounds ?? MeshBounds() ?? default; set => _localBounds = value; }
+    public Bounds localBounds { set => _localBounds = value; }
     public Bounds bounds => (_localBounds ?? MeshBounds()) is Bounds b ? Physics.WorldBox(transform, b) : new Bounds(transform.position, Vector3.zero);
 }
 
 public class MeshRenderer : Renderer { }
 public class ParticleSystemRenderer : Renderer { }
-
-public class SkinnedMeshRenderer : Renderer
-{
-    public Mesh sharedMesh { get; set; }
-    public Transform rootBone { get; set; }
-    internal override Bounds? MeshBounds() => sharedMesh?.bounds;
-}
 
 public class TrailRenderer : Renderer
 {
@@ -251,7 +200,6 @@ public class Light : Behaviour
     public float range { get; set; } = 10f;
     public LightShadows shadows { get; set; }
     public LightRenderMode renderMode { get; set; }
-    public int cullingMask { get; set; } = -1;
 }
 
 public class Camera : Behaviour
@@ -262,35 +210,31 @@ public class Camera : Behaviour
 
     public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
     public Color backgroundColor { get; set; } = new Color(0.192f, 0.302f, 0.475f, 0f);
-    public int cullingMask { get; set; } = -1;
 }
 
 public static class RenderSettings
 {
     public static AmbientMode ambientMode { get; set; }
     public static Color ambientLight { get; set; }
-    public static float ambientIntensity { get; set; }
     public static bool fog { get; set; }
     public static Color fogColor { get; set; }
     public static float fogDensity { get; set; }
     public static FogMode fogMode { get; set; }
     public static Material skybox { get; set; }
-    public static Light sun { get; set; }
 
     static RenderSettings() => ResetSettings();
     internal static void ResetSettings()
     {
-        ambientMode = AmbientMode.Skybox; ambientLight = new Color(0.212f, 0.227f, 0.259f); ambientIntensity = 1f;
+        ambientMode = AmbientMode.Skybox; ambientLight = new Color(0.212f, 0.227f, 0.259f);
         fog = false; fogColor = new Color(0.5f, 0.5f, 0.5f); fogDensity = 0.01f; fogMode = FogMode.ExponentialSquared;
-        skybox = null; sun = null;
+        skybox = null;
     }
 }
 
 public static class QualitySettings
 {
     public static int pixelLightCount { get; set; } = 4;
-    public static float shadowDistance { get; set; } = 150f;
-    internal static void ResetSettings() { pixelLightCount = 4; shadowDistance = 150f; }
+    internal static void ResetSettings() { pixelLightCount = 4; }
 }
 
 // GameObject.CreatePrimitive: Unity's sizes, one shared mesh per kind and one default material.

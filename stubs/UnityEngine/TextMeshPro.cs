@@ -7,8 +7,8 @@ using UnityEngine.UI;
 
 namespace Il2CppTMPro;
 
-// Low bits: 1 left, 2 centre, 4 right; high bits: 256 top, 512 middle, 1024 bottom.
-public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
+// Low bits: 1 left, 2 centre; high bits: 256 top, 512 middle.
+public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
 
 public class TMP_Asset : ScriptableObject { }
 
@@ -16,13 +16,11 @@ public class TMP_Asset : ScriptableObject { }
 public class TMP_FontAsset : TMP_Asset
 {
     private readonly HashSet<char> _chars = new HashSet<char>();
-    public TMP_FontAsset() { }
     public TMP_FontAsset(string name, string characters) { this.name = name; _chars.UnionWith(characters ?? ""); }
     // Extra hook: a font asset with a name and the characters it can draw.
     public static TMP_FontAsset Create(string name, string characters) => new TMP_FontAsset(name, characters);
 
-    public Material material { get; set; }
-    public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
+    public List<TMP_FontAsset> fallbackFontAssetTable { get; } = new List<TMP_FontAsset>();
     public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
         => _chars.Contains(character) || (searchFallbacks && fallbackFontAssetTable.Any(f => f != null && f != this && f.HasCharacter(character)));
 }
@@ -31,7 +29,6 @@ public abstract class TMP_Text : MaskableGraphic
 {
     private string _text = "";
     public string text { get => _text; set => _text = value ?? ""; }
-    public void SetText(string value) => text = value;
     public TMP_FontAsset font { get; set; }
     public float fontSize { get; set; } = 36f;
     public float fontSizeMin { get; set; } = 18f;
@@ -42,7 +39,6 @@ public abstract class TMP_Text : MaskableGraphic
     public bool overrideColorTags { get; set; }
     public bool enableWordWrapping { get; set; } = true;
     public float lineSpacing { get; set; }
-    public void ForceMeshUpdate() { }
 
     // Plain measuring: rich-text tags dropped, each character half the font size wide, each line 1.2 font sizes high.
     public Vector2 GetPreferredValues(string value)
@@ -51,7 +47,6 @@ public abstract class TMP_Text : MaskableGraphic
         string[] lines = (richText ? Regex.Replace(value, "<[^>]*>", "") : value).Split('\n');
         return new Vector2(lines.Max(l => l.Length) * fontSize * 0.5f, lines.Length * fontSize * 1.2f);
     }
-    public Vector2 GetPreferredValues() => GetPreferredValues(_text);
 
     // The text's box inside the rect, placed by the alignment; zero-size when there is no text.
     public Bounds textBounds
@@ -62,8 +57,8 @@ public abstract class TMP_Text : MaskableGraphic
             if (size.x <= 0f) return default;
             Rect r = rectTransform != null ? rectTransform.rect : default;
             int a = (int)alignment;
-            float x = (a & 1) != 0 ? r.xMin + size.x / 2f : (a & 4) != 0 ? r.xMax - size.x / 2f : r.center.x;
-            float y = (a & 256) != 0 ? r.yMax - size.y / 2f : (a & 1024) != 0 ? r.yMin + size.y / 2f : r.center.y;
+            float x = (a & 1) != 0 ? r.xMin + size.x / 2f : r.center.x;
+            float y = (a & 256) != 0 ? r.yMax - size.y / 2f : r.center.y;
             return new Bounds(new Vector3(x, y, 0f), new Vector3(size.x, size.y, 0f));
         }
     }

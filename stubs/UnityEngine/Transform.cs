@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum Space { World, Self }
+public enum Space { Self = 1 }
 
 public class Transform : Component, IEnumerable
 {
@@ -19,8 +19,7 @@ public class Transform : Component, IEnumerable
     internal Transform() { }
 
     // ---- hierarchy ----
-    public Transform parent { get => _parent; set => SetParent(value, true); }
-    public void SetParent(Transform p) => SetParent(p, true);
+    public Transform parent { get => _parent; }
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p == null) p = null;
@@ -81,16 +80,6 @@ public class Transform : Component, IEnumerable
         for (Transform t = this; t != null; t = t._parent) if (ReferenceEquals(t, p)) return true;
         return false;
     }
-    public Transform Find(string n)
-    {
-        Transform t = this;
-        foreach (string part in n.Split('/'))
-        {
-            t = t._children.FirstOrDefault(c => c.name == part);
-            if (t == null) return null;
-        }
-        return t;
-    }
 
     private List<Transform> Siblings => _parent != null ? _parent._children : null;
     public int GetSiblingIndex()
@@ -111,7 +100,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
     public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
     public Vector3 localScale { get => _localScale; set => _localScale = value; }
-    public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -123,14 +111,11 @@ public class Transform : Component, IEnumerable
         get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
         set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles { get => rotation.eulerAngles; }
     public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-
-    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+    public Vector3 forward { get => rotation * Vector3.forward; }
+    public Vector3 right { get => rotation * Vector3.right; }
 
     // local -> world: parent(T * R * S * p)
     public Vector3 TransformPoint(Vector3 p)
@@ -138,49 +123,19 @@ public class Transform : Component, IEnumerable
         Vector3 v = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
         return _parent == null ? v : _parent.TransformPoint(v);
     }
-    public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
     public Vector3 InverseTransformPoint(Vector3 p)
     {
         Vector3 v = _parent == null ? p : _parent.InverseTransformPoint(p);
         return InvScale(Quaternion.Inverse(_localRotation) * (v - _localPosition));
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 TransformVector(Vector3 v)
-    {
-        Vector3 w = _localRotation * Vector3.Scale(_localScale, v);
-        return _parent == null ? w : _parent.TransformVector(w);
-    }
-    public Vector3 InverseTransformVector(Vector3 v)
-        => InvScale(Quaternion.Inverse(_localRotation) * (_parent == null ? v : _parent.InverseTransformVector(v)));
 
     private Vector3 InvScale(Vector3 v) => new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
 
     // ---- movement ----
-    public void Translate(Vector3 t) => Translate(t, Space.Self);
-    public void Translate(Vector3 t, Space relativeTo) => position += relativeTo == Space.World ? t : TransformDirection(t);
-    public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-
-    public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
     public void Rotate(Vector3 euler, Space relativeTo)
     {
         Quaternion q = Quaternion.Euler(euler);
-        if (relativeTo == Space.Self) localRotation = _localRotation * q;
-        else rotation = q * rotation;
+        localRotation = _localRotation * q;
     }
     public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-    public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo)
-    {
-        if (relativeTo == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-    {
-        Vector3 d = worldPosition - position;
-        if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-    }
 }
