@@ -63,11 +63,13 @@ namespace MelonLoader
                     key = null;
                     continue;
                 }
-                int eq = Toml.KeyEnd(line);
+                int eq = Toml.OutsideQuotes(line, '=');
                 if (cat != null && eq > 0)
                 {
                     key = Toml.Unquote(line.Substring(0, eq).Trim());
-                    SetRaw(cat, key, Toml.StripComment(line.Substring(eq + 1)));
+                    string value = line.Substring(eq + 1);
+                    int hash = Toml.OutsideQuotes(value, '#');
+                    SetRaw(cat, key, (hash < 0 ? value : value.Substring(0, hash)).Trim());
                 }
                 else if (cat != null && key != null)
                     SetRaw(cat, key, GetRaw(cat, key) + "\n" + raw); // a value spread over lines, kept as written
@@ -251,8 +253,9 @@ namespace MelonLoader
             return sb.ToString();
         }
 
-        // Where the key of a `key = value` line ends (the '=' outside quotes), or -1.
-        public static int KeyEnd(string line)
+        // Where the first `target` outside quotes stands, or -1: the '=' that ends a key, the '#'
+        // that starts a comment.
+        public static int OutsideQuotes(string line, char target)
         {
             char q = '\0';
             for (int i = 0; i < line.Length; i++)
@@ -260,22 +263,9 @@ namespace MelonLoader
                 char c = line[i];
                 if (q != '\0') { if (c == '\\' && q == '"') i++; else if (c == q) q = '\0'; }
                 else if (c == '"' || c == '\'') q = c;
-                else if (c == '=') return i;
+                else if (c == target) return i;
             }
             return -1;
-        }
-
-        public static string StripComment(string value)
-        {
-            char q = '\0';
-            for (int i = 0; i < value.Length; i++)
-            {
-                char c = value[i];
-                if (q != '\0') { if (c == '\\' && q == '"') i++; else if (c == q) q = '\0'; }
-                else if (c == '"' || c == '\'') q = c;
-                else if (c == '#') return value.Substring(0, i).Trim();
-            }
-            return value.Trim();
         }
     }
 }
