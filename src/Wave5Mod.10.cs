@@ -553,7 +553,7 @@ namespace Wave5Mod
                             continue;
                         }
                         tr.localScale = Vector3.one * Mathf.Lerp(_w7BallSize.Value, _w7BlastRadius.Value * 1.5f, t);
-                        if (fb.Glow != null) fb.Glow.intensity = Mathf.Lerp(RoomDepth, 0f, t);
+                        if (fb.Glow != null) fb.Glow.intensity = Mathf.Lerp(4f, 0f, t);
                         continue;
                     }
                     // Velocity is updated before position each frame. This only approximates the
@@ -738,7 +738,7 @@ namespace Wave5Mod
                 if (_countStyle == null)
                 {
                     _countStyle = new GUIStyle(GUI.skin.label);
-                    _countStyle.fontSize = Math.Max(FastColourBudget, Screen.height / 16);
+                    _countStyle.fontSize = Math.Max(3, Screen.height / 16);
                     _countStyle.alignment = TextAnchor.UpperCenter;
                     _countStyle.fontStyle = FontStyle.Bold;
                     _countStyle.normal.textColor = Color.white;

@@ -433,7 +433,7 @@ namespace Wave5Mod
                 // A destroyed screen drops the reference; the catch does the same if the access
                 // throws.
                 if (_loadScreen.gameObject == null) { _loadScreen = null; return; }
-                var name = MatchName();
+                var name = BonusLoadingName();
                 // With no title to show and nothing paused there is nothing to restore. A null
                 // name while paused hands the text back to localization.
                 if (!_loadTitlePaused && name == null) return;

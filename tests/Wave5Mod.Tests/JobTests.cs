@@ -84,6 +84,21 @@ public class JobTests
         Assert.Contains("Wave 7 COMPLETED: survived 20s.", log);
         Assert.Contains("Stars: gold star earned (Wave 7, melee)", log);
         Assert.Contains("Wave 7 finished. Stopped until the next round.", log);
+
+        // A bursting ball's glow fades from the brightness it flew with.
+        object[] make = { UnityEngine.Vector3.zero, null };
+        object ball = HostRun.Call(run.Mod, "MakeFireballObject", make);
+        var glow = (UnityEngine.Light)make[1];
+        Type fbType = HostRun.ModType("Fireball");
+        object fb = Activator.CreateInstance(fbType);
+        fbType.GetField("Go").SetValue(fb, ball);
+        fbType.GetField("Glow").SetValue(fb, glow);
+        fbType.GetField("Exploding").SetValue(fb, true);
+        fbType.GetField("ExplodeStart").SetValue(fb, UnityEngine.Time.time);
+        ((System.Collections.IList)run.Get<object>("_fireballs")).Add(fb);
+        float flying = glow.intensity;
+        HostRun.Call(run.Mod, "UpdateFireballs");
+        Assert.Equal(flying, glow.intensity);
     }
 
     [Fact]
@@ -119,6 +134,12 @@ public class JobTests
         Assert.Contains("Stadium: the match begins on its stand-in map 'pitch'.", log);
         Assert.Contains("[loading] Stadium", log);
         Assert.Contains("[loading] Roof", log);
+
+        // A loading screen put up for the picked Stadium before the start marks the match keeps its title.
+        run.Run("lobby football\nprev");
+        Il2CppGB.Core.Global.Instance.SceneLoader.LoadLevel("pitch", Il2CppGB.Gamemodes.GameModeEnum.Football);
+        run.Run("wait 0.2");
+        Assert.Equal("Stadium", GameStandIn.World.LoadingTitle);
     }
 
     [Fact]
