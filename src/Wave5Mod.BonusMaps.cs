@@ -765,8 +765,8 @@ namespace Wave5Mod
             if (_profiles.Remove(LabyrinthNorm)) SaveProfiles();
             // The ground is the highest beast surface under the players that is no more than
             // half a metre above their lowest body part.
-            Vector3 centroid = Vector3.zero; int n = 0; float stepY = float.MaxValue;
-            foreach (var h in humans) { centroid += ActorCentre(h); n++; stepY = Mathf.Min(stepY, LowestBodyY(h)); }
+            Vector3 centroid = Vector3.zero; int n = 0; float feetY = float.MaxValue;
+            foreach (var h in humans) { centroid += ActorCentre(h); n++; feetY = Mathf.Min(feetY, LowestBodyY(h)); }
             centroid /= Mathf.Max(1, n);
             float groundY = float.NaN;
             foreach (var h in humans)
@@ -778,13 +778,13 @@ namespace Wave5Mod
                     if (!IsBeastFloor(hit)) continue;
                     // Hits more than half a metre above the lowest body part are obstructions.
                     // Example: feet at 1.20, a hit at 1.90 is skipped and one at 1.60 counts.
-                    if (hit.point.y > stepY + 0.5f) continue; // obstruction, not the floor
+                    if (hit.point.y > feetY + 0.5f) continue; // obstruction, not the floor
                     if (float.IsNaN(groundY) || hit.point.y > groundY) groundY = hit.point.y;
                 }
             }
             // With no usable floor hit, the ground is taken 15 cm below the lowest body part.
-            if (float.IsNaN(groundY)) groundY = stepY - 0.15f;
-            Log.Msg($"Labyrinth: players' feet at y {stepY:F2}, ground found at y {groundY:F2} (beast layer {_labBeastLayer}).");
+            if (float.IsNaN(groundY)) groundY = feetY - 0.15f;
+            Log.Msg($"Labyrinth: players' feet at y {feetY:F2}, ground found at y {groundY:F2} (beast layer {_labBeastLayer}).");
             // The room faces the camera's heading, its origin 6 m behind the players' centre.
             Vector3 facing = cam.transform.forward;
             facing.y = 0f;

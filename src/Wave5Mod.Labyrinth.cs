@@ -76,12 +76,12 @@ namespace Wave5Mod
                 return;
 
             // ---------------- everyone (the player is one of them) ----------------
-            List<UnityEngine.Vector3> pits = new List<UnityEngine.Vector3>();
+            List<UnityEngine.Vector3> humans = new List<UnityEngine.Vector3>();
             foreach (Actor p in UnityEngine.Object.FindObjectsOfType<Actor>())
             {
                 // Only living actors with IsAI false are collected. A throw on one actor skips
                 // just that actor.
-                try { if (p != null && !p.IsAI && p.actorState != Actor.ActorState.Dead) pits.Add(ActorCentre(p)); } catch { }
+                try { if (p != null && !p.IsAI && p.actorState != Actor.ActorState.Dead) humans.Add(ActorCentre(p)); } catch { }
             }
 
             HashSet<IntPtr> alive = new HashSet<IntPtr>();
@@ -92,7 +92,7 @@ namespace Wave5Mod
                 if (a == null) continue;
                 // Entries are keyed by the native pointer, so every frame's fresh lookup finds the
                 // same entry for the same actor.
-                IntPtr key = ((UnityEngine.Object)a).Pointer;
+                IntPtr key = a.Pointer;
                 alive.Add(key);
                 if (key == BossActorPtr) continue;               // the real match owns the spider
                 if (!_labActors.TryGetValue(key, out LabActor la))
@@ -105,8 +105,8 @@ namespace Wave5Mod
                 if (dead) { la.WasDead = true; continue; }
 
                 Vector3 centre = Centre(la, a);
-                bool isHuman = true; try { isHuman = a.IsAI; } catch { }
-                if (!la.Placed && isHuman && NearAnyDoor(centre))
+                bool isAI = true; try { isAI = a.IsAI; } catch { }
+                if (!la.Placed && isAI && NearAnyDoor(centre))
                 {
                     // Whoever showed up at a door already is a visitor - record
                     // where they are.
@@ -118,16 +118,16 @@ namespace Wave5Mod
                     // once): AI take a random door, everyone else keeps a door
                     // of their own, handed out in turn.
                     int door;
-                    // With isHuman set the door is random. Otherwise the slot is taken from the
+                    // With isAI set the door is random. Otherwise the slot is taken from the
                     // counter once and kept, and a slot past the last door wraps in
                     // LabyrinthDoorSpawn.
-                    if (isHuman) door = UnityEngine.Random.Range(0, DoorBase.Length);
+                    if (isAI) door = UnityEngine.Random.Range(0, DoorBase.Length);
                     else
                     {
                         if (la.Slot < 0) la.Slot = _labHumansPlaced++;
                         door = la.Slot;
                     }
-                    Teleport(la, a, LabyrinthDoorSpawn(door, isHuman), centre);
+                    Teleport(la, a, LabyrinthDoorSpawn(door, isAI), centre);
                     // Last is read after the move, so the teleport itself doesn't trip the 6-unit
                     // jump test next tick.
                     la.Placed = true; la.WasDead = false; la.Last = Centre(la, a);
@@ -135,7 +135,7 @@ namespace Wave5Mod
                 else
                 {
                     la.Last = centre;
-                    if (isHuman) RescueIfStuck(la, a, centre, pits);
+                    if (isAI) RescueIfStuck(la, a, centre, humans);
                     Vector3 l = _labT.InverseTransformPoint(centre);
                     // These bounds match the acid rim built in BuildAcidEffects (x -3..5, z
                     // 1.5..8). Change them together.
@@ -411,7 +411,7 @@ namespace Wave5Mod
                     {
                         bool have = false;
                         foreach (var kv in _fogOriginal)
-                            if (kv.Key != null && ((UnityEngine.Object)kv.Key).Pointer == ((UnityEngine.Object)f).Pointer) { have = true; break; }
+                            if (kv.Key != null && kv.Key.Pointer == f.Pointer) { have = true; break; }
                         if (!have) _fogOriginal.Add(new KeyValuePair<OpaqueSurfaceFogRendererFeature, OpaqueSurfaceFogRendererFeature.OpaqueSurfaceFogSettings>(f, s));
                     }
                     s.skyColor = UnityEngine.Color.black;
@@ -454,8 +454,8 @@ namespace Wave5Mod
                     // leaves already-switched cameras and their saved flags alone.
                     if (cam == null || cam.clearFlags != CameraClearFlags.Skybox)
                         continue;
-                    if (!_envCamFlagsAll.ContainsKey(((UnityEngine.Object)cam).Pointer))
-                        _envCamFlagsAll[((UnityEngine.Object)cam).Pointer] = new KeyValuePair<Camera, CameraClearFlags>(cam, cam.clearFlags);
+                    if (!_envCamFlagsAll.ContainsKey(cam.Pointer))
+                        _envCamFlagsAll[cam.Pointer] = new KeyValuePair<Camera, CameraClearFlags>(cam, cam.clearFlags);
                     cam.clearFlags = CameraClearFlags.SolidColor;
                     cam.backgroundColor = Color.black;
                 }
@@ -521,7 +521,7 @@ namespace Wave5Mod
             Vector3 cl = _labT.InverseTransformPoint(cam.transform.position);
             // The order must match _labSide: 0 left, 1 right, 2 back, 3 near, 4 top. Each side
             // shows while the camera is on the room's inner side of it.
-            bool[] show = { cl.x > -11f, cl.x < RoomHalfW, cl.z < RoomDepth, cl.z > 0f, cl.y < 9f };
+            bool[] show = { cl.x > -RoomHalfW, cl.x < RoomHalfW, cl.z < RoomDepth, cl.z > 0f, cl.y < 9f };
             for (int s = 0; s < show.Length; s++)
             {
                 // Only changed sides are touched, so renderers aren't set every frame.

@@ -638,11 +638,10 @@ namespace Wave5Mod
 
         private GameObject Bar(string name, Vector3 a, Vector3 b, float thick, Material mat, bool walk = false, Transform parent = null)
         {
-            Transform owner = parent ?? _labT;
             Vector3 span = b - a;
             // The cube is stretched along its local Z from a to b with a square cross-section.
             // Equal a and b give a zero-length bar with no direction.
-            return Prim(PrimitiveType.Cube, name, owner, (a + b) * 0.5f, new Vector3(thick, thick, span.magnitude), mat, walk, Quaternion.LookRotation(span.normalized, Vector3.up));
+            return Prim(PrimitiveType.Cube, name, parent ?? _labT, (a + b) * 0.5f, new Vector3(thick, thick, span.magnitude), mat, walk, Quaternion.LookRotation(span.normalized, Vector3.up));
         }
 
         private GameObject Cyl(string name, Vector3 centre, float radius, float length, Vector3 axis, Material mat, bool collider = false)

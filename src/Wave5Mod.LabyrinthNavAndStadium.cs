@@ -49,7 +49,7 @@ namespace Wave5Mod
                 Log.Warning("Labyrinth: catwalk navigation copy failed: " + e.Message);
             }
 
-            Carve("Nav_Pit", new Vector3(-3.4f, -1.5f, FenceHeight), new Vector3(5.4f, 1.5f, 8.4f));
+            Carve("Nav_Pit", new Vector3(-3.4f, -1.5f, 1.14f), new Vector3(5.4f, 1.5f, 8.4f));
             Carve("Nav_UnderStairs", new Vector3(6.3f, -0.5f, 4f), new Vector3(9.2f, 1.6f, 9f));
             Carve("Nav_OutL", new Vector3(-60f, -3f, -60f), new Vector3(-10.7f, 6.2f, 60f));
             Carve("Nav_OutR", new Vector3(10.7f, -3f, -60f), new Vector3(60f, 6.2f, 60f));
@@ -211,9 +211,9 @@ namespace Wave5Mod
                 foreach (var rc in _labRails[i].C)
                 {
                     if (rc == null) continue;
-                    Bounds rb = rc.bounds;
+                    Bounds railBounds = rc.bounds;
                     // Bounds grow by 0.1 m so parts that only touch also count as overlapping.
-                    rb.Expand(0.1f);
+                    railBounds.Expand(0.1f);
                     // Starting at i + 1 handles each railing pair once.
                     for (int j = i + 1; j < _labRails.Count; j++)
                     {
@@ -221,7 +221,7 @@ namespace Wave5Mod
                         {
                             try
                             {
-                                if (oc != null && rb.Intersects(oc.bounds))
+                                if (oc != null && railBounds.Intersects(oc.bounds))
                                 {
                                     Physics.IgnoreCollision(rc, oc, true);
                                     pairs++;
@@ -234,7 +234,7 @@ namespace Wave5Mod
                     {
                         try
                         {
-                            if (rb.Intersects(sc.bounds))
+                            if (railBounds.Intersects(sc.bounds))
                             {
                                 Physics.IgnoreCollision(rc, sc, true);
                                 pairs++;
@@ -544,18 +544,18 @@ namespace Wave5Mod
             List<FootballGoal> goals = new List<FootballGoal>();
             foreach (var g in UnityEngine.Object.FindObjectsOfType<FootballGoal>())
                 if (g != null) goals.Add(g);
-            var beast = new List<Actor>();
+            var humans = new List<Actor>();
             foreach (var a in UnityEngine.Object.FindObjectsOfType<Actor>())
             {
                 try
                 {
-                    if (a != null && !a.IsAI) beast.Add(a);
+                    if (a != null && !a.IsAI) humans.Add(a);
                 }
                 catch { }
             }
             Camera cam = null;
             try { cam = Camera.main; } catch { }
-            if (goals.Count < 2 || beast.Count == 0 || cam == null)
+            if (goals.Count < 2 || humans.Count == 0 || cam == null)
             {
                 if (goals.Count != 2 && goals.Count > 0 && !_stWarnedGoals)
                 {
@@ -585,7 +585,7 @@ namespace Wave5Mod
                 axis /= dist;
                 Vector3 centre = (c0 + c1) * 0.5f;
 
-                _labBeastLayer = BeastLayer(beast);
+                _labBeastLayer = BeastLayer(humans);
                 float floorY = Mathf.Min(g0.min.y, g1.min.y);
                 {
                     float best = float.NegativeInfinity;
@@ -609,7 +609,7 @@ namespace Wave5Mod
                     right = -right;
                 }
 
-                PickTemplateAndLayers(scene, new Vector3(centre.x, floorY, centre.z), 0f, beast);
+                PickTemplateAndLayers(scene, new Vector3(centre.x, floorY, centre.z), 0f, humans);
                 HideStandIn(scene, true);
 
                 _stRoot = new GameObject("Wave5Mod_Stadium");
@@ -626,7 +626,7 @@ namespace Wave5Mod
                     Bounds b = GoalBounds(g);
                     farthest = Mathf.Max(farthest, Mathf.Abs(Vector3.Dot(b.extents, new Vector3(Mathf.Abs(right.x), Mathf.Abs(right.y), Mathf.Abs(right.z)))) + 2.5f);
                 }
-                foreach (var a in beast)
+                foreach (var a in humans)
                     farthest = Mathf.Max(farthest, Mathf.Abs(Vector3.Dot(ActorCentre(a) - centre, right)) + 1.5f);
                 // Half-width is the largest of a third of the goal distance, each goal's width
                 // plus 2.5 m, and each player's side offset plus 1.5 m, clamped to 4.5 to 14 m;

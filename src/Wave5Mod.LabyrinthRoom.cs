@@ -17,8 +17,8 @@ public sealed partial class Wave5Mod : MelonMod
         const float footY = -1f; // bottom of the floor slabs
         // Each strip is a walkable slab from footY up to y 0, so the floor's top face is at 0. The
         // material is given the strip's own x and z size.
-        void FloorStrip(string h, float x0, float z0, float x1, float z1)
-            => Box(h, new Vector3(x0, footY, z0), new Vector3(x1, 0f, z1),
+        void FloorStrip(string name, float x0, float z0, float x1, float z1)
+            => Box(name, new Vector3(x0, footY, z0), new Vector3(x1, 0f, z1),
                    MatFloor(new Vector2(x1 - x0, z1 - z0)), walk: true);
 
         // ---- floor: concrete strips around the pit opening ----
@@ -51,14 +51,14 @@ public sealed partial class Wave5Mod : MelonMod
               MatWall(new Vector2(baseMaxX * 2f, 9f)));
 
         const float wallThick = 1f;
-        const float sT = 10f;
-        // Thick blocks behind the thin wall panels, wallThick deep and rising from footY to sT,
+        const float solidTop = 10f;
+        // Thick blocks behind the thin wall panels, wallThick deep and rising from footY to solidTop,
         // one unit above the ceiling at 9.
-        Solid("Solid_Front", new Vector3(-baseMaxX - wallThick, footY, -wallThick), new Vector3(baseMaxZ, sT, 0f));
-        Solid("Solid_Back", new Vector3(-baseMaxX - wallThick, footY, baseMaxZ),              new Vector3(baseMaxZ, sT, baseMaxZ + 1f));
-        Solid("Solid_Left", new Vector3(-baseMaxX - wallThick, footY, -wallThick),             new Vector3(-baseMaxX,  sT, baseMaxZ + 1));
-        Solid("Solid_Right", new Vector3(baseMaxX,  footY, -wallThick),                        new Vector3(baseMaxZ, sT, baseMaxZ + 1f));
-        Solid("Solid_Ceiling", new Vector3(-baseMaxX, 9f, 0f),                                 new Vector3(baseMaxX, sT, baseMaxZ));
+        Solid("Solid_Front", new Vector3(-baseMaxX - wallThick, footY, -wallThick), new Vector3(baseMaxX + wallThick, solidTop, 0f));
+        Solid("Solid_Back", new Vector3(-baseMaxX - wallThick, footY, baseMaxZ),              new Vector3(baseMaxX + wallThick, solidTop, baseMaxZ + wallThick));
+        Solid("Solid_Left", new Vector3(-baseMaxX - wallThick, footY, -wallThick),             new Vector3(-baseMaxX,  solidTop, baseMaxZ + wallThick));
+        Solid("Solid_Right", new Vector3(baseMaxX,  footY, -wallThick),                        new Vector3(baseMaxX + wallThick, solidTop, baseMaxZ + wallThick));
+        Solid("Solid_Ceiling", new Vector3(-baseMaxX, 9f, 0f),                                 new Vector3(baseMaxX, solidTop, baseMaxZ));
         Box("Skirt_Back", new Vector3(-baseMaxX, 0f, 11.88f),                                  new Vector3(baseMaxX, 0.25f, baseMaxZ), dark);
         Box("Column_L",  new Vector3(-baseMaxX, 0f, -0.01f),                                   new Vector3(-10.5f, 9f, 0.45f),  dark, walk: true);
         Box("Column_R",  new Vector3(10.5f,  0f, -0.01f),                                      new Vector3(baseMaxX, 9f, 0.45f),  dark, walk: true);
@@ -188,10 +188,10 @@ public sealed partial class Wave5Mod : MelonMod
                            new Vector2(10f, 1.5f));
         var dark = MatDarkMetal();
         // The deck runs from z 9 to the back wall, with its top at CatwalkY.
-        Box("Catwalk_Deck", new Vector3(-11f,  CatwalkY - 0.15f, 9f), new Vector3(RoomHalfW, CatwalkY,  RoomDepth),
+        Box("Catwalk_Deck", new Vector3(-RoomHalfW,  CatwalkY - 0.15f, 9f), new Vector3(RoomHalfW, CatwalkY,  RoomDepth),
             catMat, walk: true);
         // support beam under the deck with vertical posts
-        Box("Catwalk_Beam", new Vector3(-11f,  CatwalkY - 0.55f, 8.95f), new Vector3(RoomHalfW, CatwalkY - 0.15f,
+        Box("Catwalk_Beam", new Vector3(-RoomHalfW,  CatwalkY - 0.55f, 8.95f), new Vector3(RoomHalfW, CatwalkY - 0.15f,
                             9.25f), dark, walk: true);
         // Posts stand at x -8.5, -2.5 and 4, clear of the stair run at x 6.5..9.
         foreach (float px in new[] { -8.5f, -2.5f, 4f })
@@ -207,11 +207,10 @@ public sealed partial class Wave5Mod : MelonMod
         // ---- stairs between the ground floor and the catwalk deck ----
         // Visual steps climbing from floor to catwalk height; the ramp below
         // carries the walking collision.
-        const int steps                = 14;
-        const int stairStepCount = steps;
+        const int stairStepCount = 14;
         // 14 steps over 7.5 in z give a step depth of about 0.536, carrying the run from z 1.5 to
         // 9.
-        const float stepDepth      = 7.5f / (float)stairStepCount;
+        const float stepDepth      = 7.5f / stairStepCount;
         const float stepRise       = CatwalkY / stairStepCount;
         for (int i = 0; i < stairStepCount; i++)
         {
@@ -305,7 +304,7 @@ public sealed partial class Wave5Mod : MelonMod
 
             // Cluster near the back wall.
             new(3.6f, 0f, 10.6f),
-            new(4.6f, 0f, RoomHalfW),
+            new(4.6f, 0f, 11f),
             new(4.1f, 0.97f,10.8f), // stacked on the pair
 
             // Side aisle and back corner.
@@ -315,7 +314,7 @@ public sealed partial class Wave5Mod : MelonMod
             new(9.9f, 0f,  4.5f),
 
             // On the upper catwalk.
-            new(-9.4f,  CatwalkY, RoomHalfW),
+            new(-9.4f,  CatwalkY, 11f),
             new( 6f,  CatwalkY,  11.1f),
         };
         int n = 0;
@@ -535,7 +534,7 @@ public sealed partial class Wave5Mod : MelonMod
     {
         // Returns null when the light cannot be created, so stored results such as _labPitLight
         // may be null.
-        Light L(string name, Vector3 pos, Color c, float range, float intensity)
+        Light PointLight(string name, Vector3 pos, Color c, float range, float intensity)
         {
             try
             {
@@ -561,10 +560,10 @@ public sealed partial class Wave5Mod : MelonMod
 
         // Warm-white point light under each ceiling panel.
         foreach (var p in LightPanels)
-            L("Light_Ceiling", new Vector3(p.x, 8f , p.z), new Color(1.0f, 0.96f, 0.9f), 16f, 2.0f);
+            PointLight("Light_Ceiling", new Vector3(p.x, 8f , p.z), new Color(1.0f, 0.96f, 0.9f), 16f, 2.0f);
 
         // Toxic-green glow from the pit; kept so it can be re-dimmed at night.
-        _labPitLight = L("Light_Pit", new Vector3(1f, -.2f, 4.75f), new Color(0.35f,1f,0.15f), RoomHalfW, 4);
+        _labPitLight = PointLight("Light_Pit", new Vector3(1f, -.2f, 4.75f), new Color(0.35f,1f,0.15f), 11f, 4);
 
         // Soft directional fill light.
         try
@@ -586,6 +585,6 @@ public sealed partial class Wave5Mod : MelonMod
 
         // One red light above each door.
         foreach (var d in DoorBase)
-            L("Light_Door", new Vector3(d.x, d.y + 2.6f, 11.1f), new(1.0f,0.12f,0.08f), 4.5f, 2);
+            PointLight("Light_Door", new Vector3(d.x, d.y + 2.6f, 11.1f), new(1.0f,0.12f,0.08f), 4.5f, 2);
     }
 }

@@ -89,8 +89,8 @@ namespace Wave5Mod
 
         private static readonly Vector3[] DoorBase = new[]
         {
-            new Vector3(-7f, 0f, 12f), new Vector3(-5f, 4.2f, 12f),
-            new Vector3(1.5f, 0f, 12f), new Vector3(2.5f, 4.2f, 12f),
+            new Vector3(-7f, 0f, RoomDepth), new Vector3(-5f, CatwalkY, RoomDepth),
+            new Vector3(1.5f, 0f, RoomDepth), new Vector3(2.5f, CatwalkY, RoomDepth),
         };
         private static readonly Vector3[] LightPanels = new[]
         {
@@ -426,8 +426,7 @@ namespace Wave5Mod
                 for (int i = 0; i < n; i++)
                 {
                     sb.Append(i == 0 ? "" : ", ");
-                    Scene s = SceneManager.GetSceneAt(i);
-                    sb.Append(s.name);
+                    sb.Append(SceneManager.GetSceneAt(i).name);
                 }
                 Log.Msg("[SCOUT] Loaded scenes (" + n + "): " + sb + ". Active: " + SceneManager.GetActiveScene().name);
             }
