@@ -369,8 +369,7 @@ namespace Wave5Mod
         {
             try
             {
-                Type t = typeof(GBServerItemSpawner);
-                MethodInfo m = AccessTools.Method(t, "AuthenticateRequest");
+                MethodInfo m = AccessTools.Method(typeof(GBServerItemSpawner), "AuthenticateRequest");
                 // If the method isn't found, _authPatched stays false and InvokeWithAuthBypass
                 // warns on every call.
                 if (m == null)
@@ -378,8 +377,7 @@ namespace Wave5Mod
                     Log.Error("GBServerItemSpawner.AuthenticateRequest not found; spawn requests may be rejected.");
                     return;
                 }
-                HarmonyMethod prefix = new HarmonyMethod(typeof(AuthBypassPatch), nameof(AuthBypassPatch.Prefix));
-                HarmonyInstance.Patch(m, prefix: prefix);
+                HarmonyInstance.Patch(m, prefix: new HarmonyMethod(typeof(AuthBypassPatch), nameof(AuthBypassPatch.Prefix)));
                 _authPatched = true;
                 Log.Msg("Patched GBServerItemSpawner.AuthenticateRequest (bypass active only during this mod's own spawn calls).");
             }
@@ -424,7 +422,7 @@ namespace Wave5Mod
             _w7ShowCountdown = cat.CreateEntry("Wave7ShowCountdown", true, "Show countdown", "On-screen countdown during Wave 7.");
             _w7Preset = cat.CreateEntry("Wave7BossSkin", "", "Boss skin (costume preset)", "Exact costume preset name. Empty = first preset whose name contains 'dino' (all names are logged).");
             _w7BossName = cat.CreateEntry("Wave7BossName", "Godzilla", "Boss name (Melee/Gang)", "Name-bar text over the Wave 7 boss in Melee/Gang (LT / Q). Waves mode keeps the game's own label.");
-            _w7Scale = cat.CreateEntry("Wave7BossScale", RoomDepth, "Boss scale", "How many times bigger than a normal beast.");
+            _w7Scale = cat.CreateEntry("Wave7BossScale", 12f, "Boss scale", "How many times bigger than a normal beast.");
             _w7BackDistance = cat.CreateEntry("Wave7BossBackDistance", 4f, "Boss distance behind edge", "Metres beyond the roof's back edge.");
             _w7HeadAbove = cat.CreateEntry("Wave7BossHeadHeight", 5.5f, "Boss head height", "Metres the boss's head sits above the roof.");
             _w7SideOffset = cat.CreateEntry("Wave7BossSideOffset", 3f, "Boss side offset", "Metres to the right (+) or left (-) as seen from the camera.");
@@ -470,8 +468,7 @@ namespace Wave5Mod
         // ------------------------------------------------------------------ Wave 7
         private bool IsWave7Map(out string sceneList)
         {
-            string unused;
-            return IsWave7Map(out sceneList, out unused);
+            return IsWave7Map(out sceneList, out _);
         }
 
         private bool IsWave7Map(out string sceneList, out string token)
@@ -490,7 +487,7 @@ namespace Wave5Mod
             // against "SubwayRoof" gives "roof".
             foreach (string part in (_w7SceneMatch.Value ?? "").ToLowerInvariant().Split(','))
                 if (!string.IsNullOrWhiteSpace(part)) names.Add(part.Trim());
-            bool yes = false;
+            bool matched = false;
             try
             {
                 int n = SceneManager.sceneCount;
@@ -504,7 +501,7 @@ namespace Wave5Mod
                     foreach (string t in names)
                         if (lower.Contains(t))
                         {
-                            yes = true;
+                            matched = true;
                             if (token == null) token = t;
                         }
                 }
@@ -514,7 +511,7 @@ namespace Wave5Mod
                 // Scenes that matched before the failure still count.
                 Log.Warning("Wave 7: scene check failed: " + e.Message);
             }
-            return yes;
+            return matched;
         }
 
         private void StartWave7(GameManagerNew gm)

@@ -93,11 +93,10 @@ public sealed partial class Wave5Mod : MelonMod
         go.transform.SetParent(_labT, false);
         go.transform.localPosition = (min + max) * 0.5f;
         go.layer = _labStaticLayer;
-        var col = AddComp<BoxCollider>(go);
-        col.size = max - min;
+        AddComp<BoxCollider>(go).size = max - min;
     }
 
-    //  ADS BOARDS + OUTER WALLS (S) ==========================================
+    //  ADS BOARDS + OUTER WALLS ==========================================
 
     private void BuildBoardsAndWalls()
     {
@@ -125,11 +124,11 @@ public sealed partial class Wave5Mod : MelonMod
         SolidBox("Ceiling", new Vector3(-bx - 1f, 14f, -bz - 1f), new Vector3(bx + 1f, 15f, bz + 1f));
     }
 
-    //  STANDS + ROOF + FLOODLIGHTS + ENV (T) =================================
+    //  STANDS + ROOF + FLOODLIGHTS + ENV =================================
 
     private void BuildStands()
     {
-        Material crowdMat = LabMat("stcrowd", Color.white, 0f, 0.2f, null, StadiumTextures.Crowd(), new Vector2(RoomDepth, 1f));
+        Material crowdMat = LabMat("stcrowd", Color.white, 0f, 0.2f, null, StadiumTextures.Crowd(), new Vector2(12f, 1f));
         Material crowdEndMat = LabMat("stcrowdend", Color.white, 0f, 0.2f, null, StadiumTextures.Crowd(), new Vector2(6f, 1f));
         Material concrete = LabMat("stconcrete", new Color(0.55f, 0.55f, 0.57f), 0.1f, 0.3f);
 
@@ -357,7 +356,7 @@ public sealed partial class Wave5Mod : MelonMod
         }
     }
 
-    //  MAP STARS (U) =========================================================
+    //  MAP STARS =========================================================
 
     // Gold = Wave 7; silver = Wave 6; bronze = Wave 5. One bit each per map and mode category; stars show on the
     // lobby map name. Stored as "melee/map=bits" (bronze=1, silver=2, gold=4) in a mod-owned pref entry, rewritten
@@ -748,8 +747,8 @@ public sealed partial class Wave5Mod : MelonMod
         try
         {
             GameObject src = text.gameObject;
-            Il2CppObjectBase? il2 = UnityEngine.Object.Instantiate(src, src.transform.parent);
-            GameObject? go = il2 != null ? il2.TryCast<GameObject>() : null;
+            Il2CppObjectBase? clone = UnityEngine.Object.Instantiate(src, src.transform.parent);
+            GameObject? go = clone != null ? clone.TryCast<GameObject>() : null;
             if (go == null)
             {
                 return null;

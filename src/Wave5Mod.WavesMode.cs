@@ -467,17 +467,17 @@ namespace Wave5Mod
                 if (!isAi) continue;
                 // Enemy numbers start at 1 and follow spawn order within the wave.
                 _mutantsSpawned++;
-                bool isExpansionWave = _wave == 6;
+                bool isWave6 = _wave == 6;
                 var track = new TrackedMutant
                 {
                     Actor = a, InstanceId = id, Number = _mutantsSpawned, Kind = "Enemy",
-                    Recolour = isExpansionWave,
+                    Recolour = isWave6,
                     Gold = _rng.NextDouble() < _w6GoldChance.Value,
                     SpawnTime = Time.time, RecolourStep = 0
                 };
                 _mutants.Add(track);
                 // Wave 6 enemies are recoloured right away.
-                if (isExpansionWave) ApplyRecolourStep(track);
+                if (isWave6) ApplyRecolourStep(track);
                 // Without Verbose, a line is logged every 10th enemy and once when the target is
                 // reached.
                 if (_verbose.Value || _mutantsSpawned % 10 == 0 || _mutantsSpawned == _waveTarget)
@@ -577,19 +577,19 @@ namespace Wave5Mod
         {
             try
             {
-                var gm0 = SafeGetGameManager();
+                var gm = SafeGetGameManager();
                 // If this check throws, registration goes ahead as if the mode were not Waves.
-                if (gm0 != null && gm0.ActiveGameMode != null
-                    && gm0.ActiveGameMode.ModeType == GameModeEnum.Waves) return;
+                if (gm != null && gm.ActiveGameMode != null
+                    && gm.ActiveGameMode.ModeType == GameModeEnum.Waves) return;
             }
             catch { }
             try
             {
                 // Entries are keyed by the actor object's ID and by its root's ID, so a lookup
                 // from either finds the colour.
-                int goName = a.gameObject.GetInstanceID();
-                bool isNew = !FinishByGameObject.ContainsKey(goName);
-                FinishByGameObject[goName] = gold;
+                int goId = a.gameObject.GetInstanceID();
+                bool isNew = !FinishByGameObject.ContainsKey(goId);
+                FinishByGameObject[goId] = gold;
                 FinishByGameObject[a.transform.root.gameObject.GetInstanceID()] = gold;
                 // Only a newly registered enemy extends the 3-second refresh window.
                 // Re-registering one only updates its colour.
