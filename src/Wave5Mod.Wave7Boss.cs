@@ -39,13 +39,13 @@ namespace Wave5Mod
                 return;
             }
             // Read all keys in one guarded block, and do nothing when no key moved.
-            float dead = 0f, dSize = 0f, dSide = 0f, dBack = 0f, dYaw = 0f;
+            float dHead = 0f, dSize = 0f, dSide = 0f, dBack = 0f, dYaw = 0f;
             try
             {
                 // Within each pair the second check wins, so pressing both keys in one frame moves
                 // the negative way.
-                if (keyboard.pageUpKey.wasPressedThisFrame) dead = 0.5f;
-                if (keyboard.pageDownKey.wasPressedThisFrame) dead = -0.5f;
+                if (keyboard.pageUpKey.wasPressedThisFrame) dHead = 0.5f;
+                if (keyboard.pageDownKey.wasPressedThisFrame) dHead = -0.5f;
                 // Size steps by 1 above 6 and by 0.5 at or below. Going up, 6 becomes 6.5 and 6.5
                 // becomes 7.5. Going down, 7 becomes 6 and 6 becomes 5.5.
                 if (keyboard.homeKey.wasPressedThisFrame) dSize = _prof.Scale > 6f ? 1f : 0.5f;
@@ -62,11 +62,11 @@ namespace Wave5Mod
                 return;
             }
             // Frames with no key press end here, so nothing is re-placed or saved every frame.
-            if (dead == 0f && dSize == 0f && dSide == 0f && dBack == 0f && dYaw == 0f)
+            if (dHead == 0f && dSize == 0f && dSide == 0f && dBack == 0f && dYaw == 0f)
             {
                 return;
             }
-            _prof.Head += dead;
+            _prof.Head += dHead;
             // Size never drops below 1: End at 1.5 gives 1, and at 1 it stays 1.
             _prof.Scale = Mathf.Max(1f, _prof.Scale + dSize);
             _prof.Side += dSide;
@@ -341,11 +341,11 @@ namespace Wave5Mod
             {
             }
             // Remember the boss actor and its costume component.
-            try { BossActorPtr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)a).Pointer; } catch { BossActorPtr = IntPtr.Zero; }
+            try { BossActorPtr = a.Pointer; } catch { BossActorPtr = IntPtr.Zero; }
             try
             {
                 Il2Cpp.ActorCostume cc = a.CostumeCompRef;
-                BossCostumePtr = (cc != null) ? ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)cc).Pointer : IntPtr.Zero;
+                BossCostumePtr = (cc != null) ? cc.Pointer : IntPtr.Zero;
             }
             catch { BossCostumePtr = IntPtr.Zero; }
             // Forced, so the preset is applied even when the boss already wears it.
@@ -493,7 +493,7 @@ namespace Wave5Mod
                 return false;
             }
             UnityEngine.GameObject go = null;
-            try { go = ((Il2CppCoreNet.Objects.NetPlayer)beast).Instance; } catch { }
+            try { go = beast.Instance; } catch { }
             if (go == null)
             {
                 return false;
@@ -501,7 +501,7 @@ namespace Wave5Mod
             // Guard on identity: only our boss gets the custom tag.
             try
             {
-                if (go.GetInstanceID() != ((UnityEngine.Component)_boss).gameObject.GetInstanceID())
+                if (go.GetInstanceID() != _boss.gameObject.GetInstanceID())
                 {
                     return false;
                 }
@@ -526,7 +526,7 @@ namespace Wave5Mod
                 if (_bossStatus != null)
                 {
                     _bossStatus.canDie = false;
-                    BossStatusPtr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)_bossStatus).Pointer;
+                    BossStatusPtr = _bossStatus.Pointer;
                     BossProtected = true;
                     Log.Msg("Wave 7: boss is death-proof (TryKill blocked, canDie=false).");
                 }

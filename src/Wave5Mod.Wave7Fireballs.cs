@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Il2CppFemur;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
@@ -109,8 +108,8 @@ namespace Wave5Mod
                 {
                     if (actor == null || actor.IsAI) continue;
                     if (actor.actorState == Il2CppFemur.Actor.ActorState.Dead) continue;
-                    Transform pelvis = FindBone(actor.transform, "");
-                    positions.Add(pelvis != null ? pelvis.position : actor.transform.position);
+                    Transform head = FindBone(actor.transform, "");
+                    positions.Add(head != null ? head.position : actor.transform.position);
                 }
                 catch { }
             }
@@ -119,7 +118,7 @@ namespace Wave5Mod
             Vector3 sum = Vector3.zero;
             foreach (Vector3 p in positions) sum += p;
             sum *= 1f / positions.Count;
-            _roofY = sum.y - 1.4f;                      // human pelvis sits about 1.4 m above the base
+            _roofY = sum.y - 1.4f;                      // human head sits about 1.4 m above the base
             _roofCentre = new Vector3(sum.x, _roofY, sum.z);
 
             // The camera's level heading is "back" from the start area.
@@ -613,7 +612,7 @@ namespace Wave5Mod
                         Rigidbody rb = c != null ? c.attachedRigidbody : null;
                         // Several colliders can share one rigidbody, and the set keeps it from
                         // being pushed once per collider.
-                        if (rb == null || rb.isKinematic || !seen.Add(((Il2CppObjectBase)rb).Pointer)) continue;
+                        if (rb == null || rb.isKinematic || !seen.Add(rb.Pointer)) continue;
                         rb.AddExplosionForce(_w7Knockback.Value, pos, _w7BlastRadius.Value, _w7Uplift.Value, ForceMode.VelocityChange);
                         pushed++;
                     }
@@ -668,7 +667,7 @@ namespace Wave5Mod
                         // VelocityChange ignores mass, so every part gets the same change and the
                         // ragdoll leaves as one piece.
                         rb.AddForce(kick, ForceMode.VelocityChange);
-                        seen.Add(((Il2CppObjectBase)rb).Pointer);
+                        seen.Add(rb.Pointer);
                     }
                     launched++;
                     launchedIds.Add(actor.GetInstanceID());
